@@ -78,7 +78,7 @@ namespace Distropine
         /// The message is a string.Format pattern, so braces in it must be escaped.
         /// </summary>
         public static Validity Error(string msg, params object[] prms) { return new Validity() { IsValid = false, Msg = string.Format(msg, prms) }; }
-        public static Validity MissingData(bool isMissing) { return new Validity() { IsValid = !isMissing, Msg = isMissing ? "Inner data missing." : "okey" }; }
+        public static Validity MissingData(bool isMissing = true) { return new Validity() { IsValid = !isMissing, Msg = isMissing ? "Inner data missing." : "okey" }; }
 
         public bool IsValid { get; private set; }
         public string Msg { get; private set; }

@@ -121,7 +121,7 @@ namespace Distropine
         public static MyContact Create(int port)
         {
             var rsaKeys = CommonCrypto.GetRandomRsaKeys();
-            var dhtAddress = DhtAddress.Create(rsaKeys);
+            var dhtAddress = DhtAddress.Create(new RsaPkHolder(rsaKeys));
             var cryptoPuzzle = CommonCrypto.FindPuzzle(dhtAddress);
             return new MyContact(port, rsaKeys, cryptoPuzzle);
         }
@@ -145,7 +145,7 @@ namespace Distropine
             // The parameters must include the private part, otherwise packets could not be signed.
             if (!CommonCrypto.ContainsSK(sk))
                 throw new ArgumentException();
-            this.sk = sk;
+            this.sk = (MyRsaParameters)sk;
             _rsa = new RSACryptoServiceProvider(1024);
             rsa.ImportParameters(sk);
         }

@@ -27,9 +27,8 @@ namespace Distropine
 			get
 			{
 				string path = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
-				// CodeBase is a URI; stripping the scheme turns it into a local path for
-				// GetDirectoryName.
-				path = path.Replace("file:///", "");
+				// CodeBase is a URI; its local path is what GetDirectoryName needs.
+				path = new Uri(path).LocalPath;
 				return System.IO.Path.GetDirectoryName(path);
 			}
 		}

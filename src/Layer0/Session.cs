@@ -48,7 +48,7 @@ public class Session {
 	
 	public DateTime lastHello { get; private set; }
 
-	public delegate SessionAnswerReaction delAnswerReceived(Packet p);
+	public delegate SessionAnswerReaction delAnswerReceived(Layer1.Packet p);
 	public delAnswerReceived OnAnswerReceived { get; private set; }
 	public Action OnAnswerFailed { get; private set; }
 

@@ -43,9 +43,9 @@ namespace Distropine.Layer1
             var request = new FindValuePacket(id, lookupPacket);
 
             // Sends request and awaits response in Response.
-            layer1.layer0.Send_Receive(sessionId: sessionId, requestToSend: request,
-                whenAnswerReceived: Response,
-                whenNoResponse: OnFailed);
+            layer1.layer0.Send_Receive(sessionId: sessionId, sendWhat: request,
+                OnAnswerReceived: Response,
+                OnAnswerFailed: OnFailed);
         }
 
         /// <summary>

@@ -12,12 +12,12 @@ using Distropine.Layer2;
 /// </summary>
 public class IterativeStoreContext {
 	DhtAddress key;
-	IEnumerable<StorePacket> storePackets;
+	IEnumerable<Layer2.StorePacket> storePackets;
 	MyLogger log;
 	Layer layer1;
 	bool storeLocally;
 
-	public IterativeStoreContext(Layer layer1, bool storeLocally, params StorePacket[] storePackets) {
+	public IterativeStoreContext(Layer layer1, bool storeLocally, params Layer2.StorePacket[] storePackets) {
 		if (layer1 == null || storePackets == null)
 			throw new ArgumentNullException();
 

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using Distropine.Layer0;
 using Distropine.Layer2;
+using System.Linq;
 using System.Net;
 using Distropine;
 
@@ -206,6 +207,134 @@ namespace Distropine.Layer1
     public abstract class FindValueRespPacket : ResponsePacket
     {
         
+    }
+
+    [DataContract]
+    [KnownType("GetKnownTypes")]
+    public class FindValueRespValPacket : FindValueRespPacket
+    {
+        [DataMember]
+        public readonly IDataItemEnvelope<DataItem> value;
+        [DataMember]
+        public readonly bool thisIsLast;
+
+        public FindValueRespValPacket(IDataItemEnvelope<DataItem> value, bool thisIsLast)
+        {
+            this.value = value;
+            this.thisIsLast = thisIsLast;
+        }
+
+        public static System.Collections.Generic.IEnumerable<Type> GetKnownTypes()
+        {
+            return DataItemKnownTypes.GetKnownEnvelopes();
+        }
+
+        public override Validity TestValidity()
+        {
+            if (value == null) return Validity.MissingData();
+            return value.TestValidity();
+        }
+
+        public override string ToString()
+        {
+            return String.Format("FIND_VALUE(!) value=({0}), thisIsLast=({1})", value, thisIsLast);
+        }
+    }
+    #endregion
+
+    #region FindNode
+    [DataContract]
+    public class FindNodePacket : RequestPacket
+    {
+        [DataMember]
+        DhtAddress nodeId;
+        public DhtAddress NodeId { get { return nodeId; } }
+
+        public FindNodePacket(DhtAddress nodeId)
+        {
+            this.nodeId = nodeId;
+        }
+
+        public override Validity TestValidity()
+        {
+            return Validity.Okey;
+        }
+
+        public override string ToString()
+        {
+            return String.Format("FIND_NODE(?) nodeId=({0})", nodeId);
+        }
+
+        public override void Respond(Layer layer1, SessionId sessionId)
+        {
+            if (layer1 == null) throw new ArgumentNullException();
+            layer1.WhenNewSession(sessionId, this);
+        }
+    }
+
+    /// <summary>
+    /// Contacts answered to FIND_NODE, and to FIND_VALUE when no value is held.
+    /// </summary>
+    [DataContract]
+    public class FindNodeRespPacket : FindValueRespPacket
+    {
+        [DataMember]
+        readonly Contact[] contacts;
+
+        public FindNodeRespPacket(Contact[] contacts)
+        {
+            this.contacts = contacts;
+        }
+
+        /// <summary>
+        /// Leaves out our own node id; a loopback address reported by the partner becomes the
+        /// partner's address.
+        /// </summary>
+        public Contact[] GetFilteredContacts(DhtAddress myNodeId, Contact partner)
+        {
+            return contacts.Where(c => c.NodeId != myNodeId).Select(c => Contact.TranslateAddress(c, partner)).ToArray();
+        }
+
+        public override Validity TestValidity()
+        {
+            return Validity.MissingData(contacts == null);
+        }
+
+        public override string ToString()
+        {
+            return String.Format("FIND_NODE(!) contacts={0}", contacts.ToListString());
+        }
+    }
+    #endregion
+
+    #region Store
+    [DataContract]
+    public class StorePacket : RequestPacket
+    {
+        [DataMember]
+        public readonly Layer2.StorePacket value;
+
+        public StorePacket(Layer2.StorePacket value)
+        {
+            this.value = value;
+        }
+
+        public override Validity TestValidity()
+        {
+            if (value == null) return Validity.MissingData();
+            return value.TestValidity();
+        }
+
+        public override string ToString()
+        {
+            return String.Format("STORE(?) value=[{0}]", value);
+        }
+
+        public override void Respond(Layer layer1, SessionId sessionId)
+        {
+            if (layer1 == null) throw new ArgumentNullException();
+            layer1.WhenNewSession(sessionId, this);
+        }
     }
     #endregion
     #endregion

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Distropine.Layer0;
-using Distropine.Debug;
 using Distropine.Layer2;
-using Distropine.Messages;
 using System.Threading;
 using System.Net;
 

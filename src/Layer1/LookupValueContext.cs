@@ -4,7 +4,6 @@ using Distropine.Layer2;
 
 namespace Distropine.Layer1
 {
-    using ShortListItem = LookupContext.ShortListItem;
     using Distropine.Layer0;
 
     /// <summary>

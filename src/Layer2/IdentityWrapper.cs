@@ -121,7 +121,7 @@ namespace Distropine.Layer2
 			// still the current one.
 			reg.OnFinished += delegate(RegisterContext senderContext)
 			{
-				if (senderContext.RegResp == RegisterResponse.OK && senderContext.ResultIdentity != null)
+				if (senderContext.RegResp == RegistrationResp.ResponseType.generated_new && senderContext.ResultIdentity != null)
 				{
 					Certificate cert = senderContext.ResultIdentity.Cert;
 					ChangeCert(workingIdentity, cert);

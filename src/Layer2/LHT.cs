@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Db4objects.Db4o;
 using Distropine.Layer1;
-using Distropine.Kademlia;
 using System.Threading;
 using System.Xml.Linq;
 using System.Collections;
-using Distropine.Utils;
 
 namespace Distropine.Layer2
 {
@@ -15,7 +13,7 @@ namespace Distropine.Layer2
     public class LHT 
     {
         private IObjectContainer db;
-        private Layer layer1;
+        private Layer1.Layer layer1;
         private string instanceName;
         private MyLogger log;
         private Random rand;
@@ -25,7 +23,7 @@ namespace Distropine.Layer2
         Thread replicationThread;
         bool doReplicate;
 
-        public LHT(Layer layer1, string instanceName)
+        public LHT(Layer1.Layer layer1, string instanceName)
         {
             if (layer1 == null || instanceName == null)
                 throw new ArgumentNullException();

@@ -152,7 +152,7 @@ namespace Distropine.Layer2 {
 
 			// init/create/load MyContact object. use same suggestedPort as for Layer1 here.
 			this.myContact = GetMyContact(suggestedPort);
-			log.SetPrefix(myContact);
+			log.SetPrefix(myContact, null);
 			log.Info("MyContact set to [{0}]", myContact);
 
 			this.caService = new CaService(this);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 
 using Distropine.Layer1;
-using Udp_system_tester;
 
 namespace Distropine.Layer2
 {
@@ -168,7 +167,7 @@ namespace Distropine.Layer2
 			// A single item is fetched with Select1 without sorting; this returns null or one
 			// envelope.
 			if(maxCount==1) {
-				var lhtRes=layer2.lht.Select1<T>(key, options: LHT.SelectSortOption.unsorted);
+				var lhtRes=layer2.lht.Select1<T>(key, selectSortOption: LHT.SelectSortOption.unsorted);
 				resultList= lhtRes==null ? null : new IDataItemEnvelope<T>[]{lhtRes};
 			}
 			else {

@@ -86,7 +86,7 @@ namespace Distropine.Layer2
 
             returnedItems_ = new Dictionary<long, IDataItemEnvelope<T>>();
 
-            lvc = new LookupValueContext(packet.Key, layer2.layer1, packet: packet);
+            lvc = new LookupValueContext(packet.Key, layer2.layer1, upperData: packet);
             lvc.OnDataItem += Response;
             // Finishing is driven only by the distributed lookup; local results never raise
             // OnFinished themselves.

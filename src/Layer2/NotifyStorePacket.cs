@@ -78,7 +78,7 @@ namespace Distropine.Layer2
                 var fakeExpiredDirRef = new DirectoryRef(myDirectoryUrl, newestChildExpiration, layer.myContact.NodeId);
                 var fakeUnsigned = new UnsignedEnvelope<DirectoryRef>(fakeExpiredDirRef);
                 var fakeNotifyPacket = new NotifyStorePacket(fakeUnsigned);
-                var iterativeStore = new IterativeStoreContext(layer.layer1, IterFinished: true, data: new StorePacket[] { fakeNotifyPacket });
+                var iterativeStore = new IterativeStoreContext(layer.layer1, storeLocally: true, storePackets: new StorePacket[] { fakeNotifyPacket });
                 iterativeStore.Start();
             }
         }

@@ -2,7 +2,6 @@ using System;
 
 using Distropine.Layer1;
 
-using piax.util;
 
 namespace Distropine.Layer2
 {

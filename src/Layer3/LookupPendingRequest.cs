@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-using Distropine.Defaults;
 using Distropine.Layer2;
 using Microsoft.JScript;
 

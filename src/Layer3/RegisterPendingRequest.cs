@@ -116,7 +116,7 @@ namespace Distropine.Layer3
                 // Built under the lock so that the snapshot of caResponded, caResponse and the
                 // attempts stays consistent with the log.
                 JsonRegisterResponse txtMessage = new Layer3.JsonRegisterResponse(caResponded, caResponse, attemptsLog.Values);
-                return new JsonResponse(layer.layer2.identityWrapper.Identity, isFinished: !hasFinished, isSignificant: true, data: txtMessage);
+                return new JsonResponse(layer.layer2.identityWrapper.Identity, inProgress: !hasFinished, isOk: true, inner: txtMessage);
             }
         }
     }
