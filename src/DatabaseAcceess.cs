@@ -20,7 +20,7 @@ namespace Distropine
             {
                 // The path is relative to the working directory, so the database lands in a "data"
                 // folder beside wherever the process was started.
-                string dbFileName = String.Format(@"data\" + instanceName + ".db");
+                string dbFileName = Path.Combine("data", instanceName + ".db");
                 log.Info("Opening db4o database file at \"{0}\".", dbFileName);
                 // Create whole workspace structure just in case.
                 Directory.CreateDirectory(Path.GetDirectoryName(dbFileName));
