@@ -413,14 +413,14 @@ namespace Distropine
                 var c = di as Comment;
                 // The body is escaped so control characters and newlines do not break the one-line
                 // layout.
-                Console.Write("CMT: {0}| {1}| {2}", (c.URL.StrDomain + (c.URL.Path ?? "")).PadRight(35).Substring(0,35), c.Nickname.PadRight(10).Substring(0, 10), GlobalObject.escape(c.Body).PadRight(26).Substring(0, 26));
+                Console.WriteLine("CMT: {0}| {1}| {2}", (c.URL.StrDomain + (c.URL.Path ?? "")).PadRight(35).Substring(0,35), c.Nickname.PadRight(10).Substring(0, 10), GlobalObject.escape(c.Body).PadRight(26).Substring(0, 26));
             }
             else if(di is DirectoryRef)
             {
                 var tr = di as DirectoryRef;
                 var s = string.Format("'{0}'->'{1}'", tr.ParentUrl, tr.ChildUrl);
                 // ValidTo is shown without a year, only day, month and time.
-                Console.Write("DIR: {0}{1}", s.PadRight(63).Substring(0, 63), tr.ValidTo.ToString("dd.MM. HH:mm"));
+                Console.WriteLine("DIR: {0}{1}", s.PadRight(63).Substring(0, 63), tr.ValidTo.ToString("dd.MM. HH:mm"));
             }
             else
                 Console.WriteLine(di);
