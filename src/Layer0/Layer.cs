@@ -272,6 +272,9 @@ namespace Distropine.Layer0
             if (partner.NodeId == myContact.NodeId)
             {
                 log.Info("{0}: Sending [{1}] by loopback (packet is targeted to local node).", packet.inner.sessionId, packet);
+                // The packet opens a new session on this node under the same id, so the sending
+                // session must be gone before it arrives.
+                CloseSession(packet.inner.sessionId);
                 MyAction.RunAsync(ResolveSession, packet, myContact.IpEnd); // Tested OK. Make sense to use thread here, because of recursion deep.
                 return;
             }
