@@ -148,9 +148,8 @@ namespace Distropine
 
 				if (x == y) continue;
 
-				// Compares XOR distances as signed longs, so a set top bit counts as smaller; this
-				// only matters above bit 159 when A2 is not 0x1A2B0000-style sign-free.
-				return x > y ? 1 : -1;
+				// XOR distances are unsigned words: a set top bit is the larger distance.
+				return (ulong)x > (ulong)y ? 1 : -1;
 			}
 
 			return 0;
