@@ -1,10 +1,13 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Distropine;
 using Distropine.Layer1;
+using Distropine.Layer2;
 using Xunit;
 
 namespace Distropine.Tests
@@ -15,7 +18,7 @@ namespace Distropine.Tests
         /// Builds a CRX version 2 file: "Cr24", version, key and signature lengths, key,
         /// signature, then a zip holding manifest.json.
         /// </summary>
-        public static void WriteCrx(string path, byte[] pk, string version)
+        internal static void WriteCrx(string path, byte[] pk, string version)
         {
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -75,6 +78,139 @@ namespace Distropine.Tests
             Assert.Equal(new[] { other, far }, filtered.Select(c => c.NodeId));
             Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.7"), 5722), filtered[0].IpEnd);
             Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.9"), 5723), filtered[1].IpEnd);
+        }
+    }
+
+    public class MyUrlTests
+    {
+        [Fact]
+        public void KeysIgnoreWwwSchemaAndQuery()
+        {
+            var url = new MyUrl("https://www.example.com/page1?x=1");
+            Assert.Equal(new MyUrl("example.com/page1").ThreadKey, url.ThreadKey);
+            Assert.NotEqual(new MyUrl("example.com/page2").ThreadKey, url.ThreadKey);
+            Assert.Equal(new MyUrl("example.com").DomainKey, url.DomainKey);
+            Assert.Equal("example.com", url.Parent.StrDomain);
+            Assert.Equal("com", url.Parent.Parent.StrDomain);
+        }
+
+        [Fact]
+        public void UrlsThatAreNotCommentableAreRefused()
+        {
+            Assert.Throws<MyUrl.UrlException>(() => new MyUrl("localhost/page"));
+            Assert.Throws<MyUrl.UrlException>(() => new MyUrl("http://10.1.2.3/page"));
+            Assert.Throws<MyUrl.UrlException>(() => new MyUrl("com/page"));
+            Assert.Throws<MyUrl.UrlException>(() => new MyUrl("gopher://example.com/page"));
+            Assert.Throws<ArgumentException>(() => new MyUrl("not a url at all"));
+        }
+    }
+
+    public class DhtAddressTests
+    {
+        private static DhtAddress WithByte(int index, byte value)
+        {
+            var bytes = new byte[20];
+            bytes[index] = value;
+            return DhtAddress.Create(bytes);
+        }
+
+        [Fact]
+        public void XorDistancesCompareAsUnsignedWords()
+        {
+            DhtAddress far = WithByte(7, 0x80), near = WithByte(0, 1);
+            Assert.Equal(1, DhtAddress.zero.CompareDists(far, near));
+            Assert.Equal(-1, DhtAddress.zero.CompareDists(near, far));
+            Assert.Equal(0, DhtAddress.zero.CompareDists(far, far));
+        }
+
+        [Fact]
+        public void TheBucketIsTheHighestDifferingBit()
+        {
+            Assert.Equal(159, DhtAddress.GetDist(DhtAddress.Parse("8000"), DhtAddress.zero));
+            Assert.Equal(63, DhtAddress.GetDist(WithByte(7, 0x80), DhtAddress.zero));
+            var mine = DhtAddress.GetRandom();
+            Assert.Equal(150, DhtAddress.GetDist(mine, DhtAddress.GetRandom(mine, 150)));
+        }
+    }
+
+    public class CertificateTests
+    {
+        private static readonly RSACryptoServiceProvider keys = new RSACryptoServiceProvider(1024);
+        private static readonly RsaPkHolder pk = new RsaPkHolder(keys.ExportParameters(false));
+        private static readonly DhtAddress nick = DataItem.HashNickname("bob");
+
+        private static Certificate Issue(DateTime validFrom, RSACryptoServiceProvider signer = null)
+        {
+            signer = signer ?? keys;
+            return new Certificate(nick, pk, hash => signer.SignHash(hash, CommonCrypto.HashOID), TimeSpan.FromDays(3), TimeSpan.FromDays(1), validFrom);
+        }
+
+        [Fact]
+        public void ACertificateExpiresAndIsRenewedInItsLastThird()
+        {
+            var fresh = Issue(DateTime.UtcNow);
+            Assert.True(fresh.TestValidity().IsValid);
+            Assert.False(fresh.IsExpirating());
+            Assert.True(Issue(DateTime.UtcNow.AddDays(-2.5)).IsExpirating());
+            Assert.Throws<ArgumentException>(() => Issue(DateTime.UtcNow.AddDays(-4)));
+            Assert.Throws<ArgumentException>(() => Issue(DateTime.UtcNow.AddHours(1)));
+        }
+
+        [Fact]
+        public void ACertificateSignedByAnotherKeyIsNotValid()
+        {
+            var forged = Issue(DateTime.UtcNow, new RSACryptoServiceProvider(1024));
+            Assert.False(forged.IsSelfSigned());
+            Assert.False(forged.TestValidity().IsValid);
+        }
+    }
+
+    public class IdentityCardTests
+    {
+        [Fact]
+        public void OnlyTheRightNicknameAndPasswordOpenTheCard()
+        {
+            var me = MyIdentity.CreateRandom("bob", "pw");
+            var idc = new IdentityCard(me, DhtAddress.GetRandom());
+            Assert.Equal("bob", new MyIdentity("Bob", idc, "pw").Nickname);
+            Assert.Throws<IdentityCardException>(() => new MyIdentity("bob", idc, "wrong"));
+            Assert.Throws<ArgumentException>(() => new MyIdentity("alice", idc, "pw"));
+        }
+    }
+
+    public class LookupPacketTests
+    {
+        [Fact]
+        public void MaxCountIsCappedAndMustBePositive()
+        {
+            var key = DhtAddress.Parse("1234");
+            Assert.Equal(LookupPacket<Comment>.maxItemsPerRequest, new LookupPacket<Comment>(key, 250).MaxCount);
+            Assert.Throws<ArgumentException>(() => new LookupPacket<Comment>(key, 0));
+        }
+    }
+
+    public class BucketTests
+    {
+        [Fact]
+        public void AFullBucketKeepsNewContactsInItsCacheUntilOneDies()
+        {
+            int k = Consts.k;
+            var contacts = Enumerable.Range(1, k + 1)
+                .Select(i => new Contact(new IPEndPoint(IPAddress.Loopback, 7000 + i), DhtAddress.Parse(i.ToString("X4")))).ToArray();
+            var bucket = new Bucket(null, 0);
+            foreach (var c in contacts.Take(k)) Assert.True(bucket.AddContact(c));
+
+            Assert.False(bucket.AddContact(contacts[k]));
+            Assert.DoesNotContain(contacts[k], bucket.AsEnumerable());
+            Assert.Equal(new[] { contacts[k] }, bucket.GetReplacementCache());
+
+            Assert.False(bucket.AddContact(contacts[0]));
+            Assert.Same(contacts[0], bucket.AsEnumerable().Last());
+
+            bucket.RemoveContact(contacts[1]);
+            Assert.Same(contacts[k], bucket.AsEnumerable().Last());
+            Assert.Equal(k, bucket.Count);
+            Assert.Empty(bucket.GetReplacementCache());
         }
     }
 }

@@ -1,0 +1,252 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Distropine.Tests
+{
+    public class ShellTests
+    {
+        [Fact]
+        public void J4_InstancesAreCreatedSwitchedAndShown()
+        {
+            using (var run = ProgramRun.StartWithCa(6140))
+            {
+                run.AddInstances(2);
+                Assert.Contains("Actual instance is 0 (from 3 total).", run.Command("i"));
+                Assert.EndsWith("i1 CMD>", run.Command("i 1"));
+                Assert.Contains("Unexpected value. Ignored.", run.Command("i 9"));
+                string info = run.Command("info");
+                Assert.Contains("0.0.0.0:6141/", info);
+                Assert.Contains("My nodeID long = ", info);
+                Assert.Contains("Actual MyIdentity = []", info);
+                Assert.Contains("L0 address mode = nonat, VirtualListeningPort = 6141.", info);
+                Assert.Contains("GUI HTTP server at 127.0.0.1:6141", info);
+                Assert.Equal(3, Regex.Matches(run.Command("all info"), "GUI HTTP server at 127.0.0.1:614[012]").Count);
+                Assert.Contains("Error", run.Command("new 0"));
+                Assert.Contains("(from 3 total)", run.Command("i"));
+            }
+        }
+
+        [Fact]
+        public void J5_TheDhtIsInspected()
+        {
+            using (var run = ProgramRun.StartWithCa(6150))
+            {
+                run.AddInstances(2);
+                Assert.Matches("#\\d+ \\(\\d+ contacts, 0 in cache\\)\\n\\tlocalhost:615[12]/", run.Command("l1/b"));
+
+                var closest = Regex.Matches(run.Command("l1/closest 4af0"), "#\\d\\s+\\(([0-9A-F]{4})\\)").Cast<Match>()
+                    .Select(m => Convert.ToInt32(m.Groups[1].Value, 16) ^ 0x4AF0).ToArray();
+                Assert.Equal(3, closest.Length);
+                Assert.Equal(closest.OrderBy(d => d), closest);
+
+                string lookup = run.Command("l1/nodelkp 4af0");
+                Assert.Contains("localhost:6151/", lookup);
+                Assert.Contains("localhost:6152/", lookup);
+
+                run.Until("l1/sessions", answer => !answer.Contains("Session id="));
+            }
+        }
+
+        [Fact]
+        public void J6_ParametersAreShownAndChanged()
+        {
+            using (var run = ProgramRun.StartWithCa(6160))
+            {
+                Assert.Contains("Alpha = 3.", run.Command("l1/alpha"));
+                run.Command("l1/alpha 5");
+                Assert.Contains("Alpha = 5.", run.Command("l1/alpha"));
+                Assert.Contains("Unexpected value. Ignored.", run.Command("l1/alpha 0"));
+
+                Assert.Contains("Actual republish interval is 120.", run.Command("l1/rep"));
+                run.Command("l1/rep 30");
+                Assert.Contains("Actual republish interval is 30.", run.Command("l1/rep"));
+                Assert.Contains("Unexpected value.", run.Command("l1/rep -1"));
+
+                Assert.Contains("certifiates is 3days.", run.Command("l2/certexp"));
+                run.Command("l2/certexp 5");
+                Assert.Contains("certifiates is 5days.", run.Command("l2/certexp"));
+                Assert.Contains("Unexpected value.", run.Command("l2/certexp 0"));
+
+                Assert.Contains("certificates is 1days.", run.Command("l2/cmtexp"));
+                run.Command("l2/cmtexp 4");
+                Assert.Contains("certificates is 4days.", run.Command("l2/cmtexp"));
+                Assert.Contains("Unexpected value.", run.Command("l2/cmtexp x"));
+
+                Assert.Contains("dataitems is 30mins.", run.Command("l2/motdexp"));
+                run.Command("l2/motdexp 10");
+                Assert.Contains("dataitems is 10mins.", run.Command("l2/motdexp"));
+                Assert.Contains("Unexpected value.", run.Command("l2/motdexp -1"));
+            }
+        }
+
+        [Fact]
+        public void J7_ItemsArePushedToNewContactsAndReplicated()
+        {
+            using (var run = ProgramRun.StartWithCa(6170))
+            {
+                run.Command("l1/rep 3");
+                run.AddInstances(1);
+                run.Command("i 1");
+                run.Until("l2/lht", answer => answer.Contains("IDC nickhash="));
+
+                run.Command("i 0");
+                run.Command("l2/lin ca secret");
+                run.Until("l1/replq", answer => Regex.Matches(answer, "Key = [0-9A-F]{4}, Next replication = ").Count >= 2);
+                run.Command("i 1");
+                run.Until("l2/lht", answer => answer.Contains("MOTD key="));
+                Assert.Contains("Instance 1, LHT dropped.", run.Command("l2/droplht 1"));
+                Assert.DoesNotContain("MOTD key=", run.Command("l2/lht"));
+                run.Until("l2/lht", answer => answer.Contains("MOTD key="));
+            }
+        }
+
+        [Fact]
+        public void J8_AUserRegistersWithTheCaFoundThroughItsMotd()
+        {
+            using (var run = ProgramRun.StartWithCa(6180))
+            {
+                run.AddInstances(1);
+                run.Command("i 1");
+                Assert.Contains("Registration failed. Unable to contact a CA.", run.Command("l2/reg carol pw"));
+
+                run.Command("i 0");
+                run.Command("l2/lin ca secret");
+                run.Command("i 1");
+                run.Until("l2/lht", answer => answer.Contains("MOTD key="));
+                string registration = run.Command("l2/reg bob pw");
+                Assert.Contains("Found CA contact [localhost:6180/", registration);
+                Assert.Contains("Registration finished successfully. New identity: [MyIdentity", registration);
+                Assert.Contains("nick=\"bob\"", run.Command("info"));
+                run.Command("i 0");
+                run.Until("l2/lht", answer => Regex.Matches(answer, "IDC nickhash=").Count == 2);
+
+                run.Command("i 1");
+                Assert.Contains("CA refused to register this nickname", run.Command("l2/reg bob pw"));
+            }
+        }
+
+        [Fact]
+        public void J9_UsersLogInAndOut()
+        {
+            using (var run = ProgramRun.StartWithCa(6190))
+            {
+                Assert.Contains("Logged-in successsfully as \"ca\".", run.Command("l2/lin ca secret"));
+                Assert.Contains("nick=\"ca\"", run.Command("info"));
+                Assert.Contains("Identity card found, MyIdentity could not be created (bad pwd?).", run.Command("l2/lin ca wrong"));
+                Assert.Contains("No identity card found", run.Command("l2/lin nobody pw"));
+                run.Command("l2/lout");
+                Assert.Contains("Actual MyIdentity = []", run.Command("info"));
+            }
+        }
+
+        [Fact]
+        public void J10_ACommentIsStoredAtTheClosestNodesWithItsDirectoryReferences()
+        {
+            using (var run = ProgramRun.StartWithCa(6200))
+            {
+                run.AddInstances(1);
+                Assert.Contains("User must be signed-in to perform this operation.", run.StoreComment("www.example.com/page1", "Anonymous"));
+
+                run.Command("l2/lin ca secret");
+                run.StoreComment("www.example.com/page1", "First comment");
+                run.Command("i 1");
+                string table = run.Until("l2/lht", answer => answer.Contains("'com'->'example.com'"));
+                Assert.Contains("CMT: www.example.com/page1", table);
+                Assert.Contains("| ca        | First%20comment", table);
+                Assert.Contains("DIR: 'example.com'->'www.example.com/page1'", table);
+            }
+        }
+
+        [Fact]
+        public void J11_CommentsAreLookedUpFromAnotherInstance()
+        {
+            using (var run = ProgramRun.StartWithCa(6210))
+            {
+                run.AddInstances(2);
+                run.Command("l2/lin ca secret");
+                run.StoreComment("www.example.com/page1", "Looked-up comment");
+                run.Command("i 2");
+                run.Until("l2/lht", answer => answer.Contains("CMT:"));
+                run.Command("l2/droplht 2");
+
+                string lookup = run.Command("l2/lcmt www.example.com/page1 5");
+                Assert.Contains("http://www.example.com/page1\t| ca\t| Looked-up%20comment", lookup);
+                Assert.Contains("DirectoryRef key=", lookup);
+                Assert.Contains("child=\"www.example.com/page1\"", lookup);
+                Assert.Contains("LookupCommentsContext finished.", lookup);
+                Assert.Contains("LookupThreadRefContext finished.", lookup);
+            }
+        }
+
+        [Fact]
+        public void J12_TheLocalTableIsListedAndDropped()
+        {
+            using (var run = ProgramRun.StartWithCa(6220))
+            {
+                run.Command("l2/lin ca secret");
+                run.StoreComment("www.example.com/page1", "Listed");
+                string[] lines = run.Until("l2/lht", answer => answer.Contains("DIR: 'com'"))
+                    .Split('\n').Where(l => !l.Contains("CMD>") && l.Trim() != "").ToArray();
+                Assert.All(lines, l => Assert.Matches("^(CMT: |DIR: |IDC |MOTD )", l));
+                Assert.Contains(lines, l => l.StartsWith("CMT: www.example.com/page1"));
+
+                run.AddInstances(1);
+                run.Command("i 1");
+                run.Until("l2/lht", answer => answer.Contains("IDC "));
+                Assert.Contains("Instance 1, LHT dropped.", run.Command("l2/droplht 1"));
+                Assert.DoesNotContain("IDC ", run.Command("l2/lht"));
+                Assert.Contains("Unexpected instance nr. 7. Ignored.", run.Command("l2/droplht 7"));
+                run.Command("l2/droplht");
+                Assert.DoesNotContain("IDC ", run.Command("all l2/lht"));
+            }
+        }
+
+        [Fact]
+        public void J13_LoggingIsFilteredByLayerAndInstance()
+        {
+            using (var run = ProgramRun.StartWithCa(6230))
+            {
+                Assert.Contains("Loglevel: Min=3, Max=2147483647.", run.Command("loglevel"));
+                Assert.DoesNotContain("|INFO|UDP(6230) nodeID", run.Log);
+                run.Command("loglevel 0 10");
+                run.AddInstances(1);
+                Assert.Contains("|INFO|UDP(6231) nodeID", run.Log);
+
+                run.Command("logthis");
+                int before = run.Log.Length;
+                run.Command("l1/nodelkp 4af0");
+                string filtered = run.Log.Substring(before);
+                Assert.Contains("|INFO|UDP(6230) nodeID", filtered);
+                Assert.DoesNotContain("|INFO|UDP(6231) nodeID", filtered);
+
+                run.Command("logall");
+                before = run.Log.Length;
+                run.Command("l1/nodelkp 4af0");
+                Assert.Contains("|INFO|UDP(6231) nodeID", run.Log.Substring(before));
+            }
+        }
+
+        [Fact]
+        public void J14_TheUpnpSystemIsReported()
+        {
+            using (var run = ProgramRun.StartWithCa(6240))
+            {
+                Assert.Matches("UPnP system\\. State=\\[notInit\\], LocalIP=\\[\\d+\\.\\d+\\.\\d+\\.\\d+\\], ExternalIP=\\[\\]\\.", run.Command("l0/upnp"));
+            }
+        }
+
+        [Fact]
+        public void J15_HelpListsTheCommandsAndUnknownOnesAreReported()
+        {
+            using (var run = ProgramRun.StartWithCa(6250))
+            {
+                string help = run.Command("?");
+                Assert.Contains("l2/scmt   Stores to DHT a comment", help);
+                Assert.Contains("l1/nodelkp For given key starts node loopkup", help);
+                Assert.Contains("Bad commnand 'bogus'", run.Command("bogus"));
+            }
+        }
+    }
+}
