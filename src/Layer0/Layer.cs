@@ -273,9 +273,10 @@ namespace Distropine.Layer0
             {
                 log.Info("{0}: Sending [{1}] by loopback (packet is targeted to local node).", packet.inner.sessionId, packet);
                 // The packet opens a new session on this node under the same id, so the sending
-                // session must be gone before it arrives.
+                // session must be gone before it arrives, and it is served at once, before the
+                // sender's own CloseSession could end that new session.
                 CloseSession(packet.inner.sessionId);
-                MyAction.RunAsync(ResolveSession, packet, myContact.IpEnd); // Tested OK. Make sense to use thread here, because of recursion deep.
+                ResolveSession(packet, myContact.IpEnd);
                 return;
             }
 
