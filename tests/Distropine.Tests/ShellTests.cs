@@ -86,19 +86,23 @@ namespace Distropine.Tests
         {
             using (var run = ProgramRun.StartWithCa(6170))
             {
+                // The first instance's replication loop may already sleep for the old interval,
+                // so the new instances replicate.
                 run.Command("l1/rep 3");
-                run.AddInstances(1);
+                run.AddInstances(2);
                 run.Command("i 1");
-                run.Until("l2/lht", answer => answer.Contains("IDC nickhash="));
+                run.Until("l2/lht", table => table.Contains("IDC nickhash="));
 
                 run.Command("i 0");
                 run.Command("l2/lin ca secret");
-                run.Until("l1/replq", answer => Regex.Matches(answer, "Key = [0-9A-F]{4}, Next replication = ").Count >= 2);
+                run.Command("i 2");
+                run.Until("l2/lht", table => table.Contains("MOTD key="));
                 run.Command("i 1");
-                run.Until("l2/lht", answer => answer.Contains("MOTD key="));
-                Assert.Contains("Instance 1, LHT dropped.", run.Command("l2/droplht 1"));
+                run.Until("l1/replq", queue => Regex.Matches(queue, "Key = [0-9A-F]{4}, Next replication = ").Count >= 2);
+                Assert.Contains("Instance 2, LHT dropped.", run.Command("l2/droplht 2"));
+                run.Command("i 2");
                 Assert.DoesNotContain("MOTD key=", run.Command("l2/lht"));
-                run.Until("l2/lht", answer => answer.Contains("MOTD key="));
+                run.Until("l2/lht", table => table.Contains("MOTD key="));
             }
         }
 

@@ -72,11 +72,12 @@ namespace Distropine.Tests
         {
             using (var run = ProgramRun.StartWithCa(6130))
             {
-                Thread.Sleep(3000);
                 string screen = XDoTool("getdisplaygeometry").Trim().Replace(" ", "x");
-                string window = XDoTool("search --onlyvisible --name \"\"")
-                    .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                    .First(w => !XDoTool("getwindowgeometry " + w).Contains("Geometry: " + screen));
+                string window = null;
+                for (int i = 0; i < 300 && window == null; i++, Thread.Sleep(100))
+                    window = XDoTool("search --onlyvisible --name \"\"")
+                        .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                        .FirstOrDefault(w => !XDoTool("getwindowgeometry " + w).Contains("Geometry: " + screen));
                 XDoTool("windowclose " + window);
                 for (int i = 0; i < 100 && !run.HasExited; i++) Thread.Sleep(100);
                 Assert.True(run.HasExited);
