@@ -201,7 +201,7 @@ namespace Distropine.Tests
         /// </summary>
         public static Tuple<int, JObject> Post(int port, string body)
         {
-            using (var client = new TcpClient("127.0.0.1", port))
+            using (var client = Connect(port))
             {
                 var stream = client.GetStream();
                 stream.ReadTimeout = 30000;
@@ -231,6 +231,20 @@ namespace Distropine.Tests
         }
 
         /// <summary>
+        /// The HTTP service starts once the instance has bootstrapped, so a refused connection is
+        /// tried again for a while.
+        /// </summary>
+        private static TcpClient Connect(int port)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try { return new TcpClient("127.0.0.1", port); }
+                catch (SocketException) { if (attempt == 300) throw; }
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
         /// POSTs one command inside &lt;request&gt; and expects 200.
         /// </summary>
         public static JObject Request(int port, string command)
@@ -243,14 +257,19 @@ namespace Distropine.Tests
         /// <summary>
         /// Polls with the command until the answer is no longer in progress.
         /// </summary>
-        public static JObject PollUntilDone(int port, string command, int seconds = 90)
+        public static JObject PollUntilDone(int port, string command)
+        {
+            return PollUntil(port, command, answer => !(bool)answer["inProgress"]);
+        }
+
+        public static JObject PollUntil(int port, string command, Func<JObject, bool> condition, int seconds = 90)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
                 var answer = Request(port, command);
-                if (!(bool)answer["inProgress"]) return answer;
-                if (DateTime.UtcNow > until) throw new Exception("Still in progress: " + answer);
+                if (condition(answer)) return answer;
+                if (DateTime.UtcNow > until) throw new Exception("Not answered as expected: " + answer);
                 Thread.Sleep(500);
             }
         }
