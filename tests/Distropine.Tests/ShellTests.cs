@@ -54,30 +54,21 @@ namespace Distropine.Tests
         {
             using (var run = ProgramRun.StartWithCa(6160))
             {
-                Assert.Contains("Alpha = 3.", run.Command("l1/alpha"));
-                run.Command("l1/alpha 5");
-                Assert.Contains("Alpha = 5.", run.Command("l1/alpha"));
-                Assert.Contains("Unexpected value. Ignored.", run.Command("l1/alpha 0"));
-
-                Assert.Contains("Actual republish interval is 120.", run.Command("l1/rep"));
-                run.Command("l1/rep 30");
-                Assert.Contains("Actual republish interval is 30.", run.Command("l1/rep"));
-                Assert.Contains("Unexpected value.", run.Command("l1/rep -1"));
-
-                Assert.Contains("certifiates is 3days.", run.Command("l2/certexp"));
-                run.Command("l2/certexp 5");
-                Assert.Contains("certifiates is 5days.", run.Command("l2/certexp"));
-                Assert.Contains("Unexpected value.", run.Command("l2/certexp 0"));
-
-                Assert.Contains("certificates is 1days.", run.Command("l2/cmtexp"));
-                run.Command("l2/cmtexp 4");
-                Assert.Contains("certificates is 4days.", run.Command("l2/cmtexp"));
-                Assert.Contains("Unexpected value.", run.Command("l2/cmtexp x"));
-
-                Assert.Contains("dataitems is 30mins.", run.Command("l2/motdexp"));
-                run.Command("l2/motdexp 10");
-                Assert.Contains("dataitems is 10mins.", run.Command("l2/motdexp"));
-                Assert.Contains("Unexpected value.", run.Command("l2/motdexp -1"));
+                // command, shown before, new value, shown after, a bad value
+                foreach (var p in new[]
+                {
+                    new[] { "l1/alpha", "Alpha = 3.", "5", "Alpha = 5.", "0" },
+                    new[] { "l1/rep", "interval is 120.", "30", "interval is 30.", "-1" },
+                    new[] { "l2/certexp", "certifiates is 3days.", "5", "certifiates is 5days.", "0" },
+                    new[] { "l2/cmtexp", "certificates is 1days.", "4", "certificates is 4days.", "x" },
+                    new[] { "l2/motdexp", "dataitems is 30mins.", "10", "dataitems is 10mins.", "-1" },
+                })
+                {
+                    Assert.Contains(p[1], run.Command(p[0]));
+                    run.Command(p[0] + " " + p[2]);
+                    Assert.Contains(p[3], run.Command(p[0]));
+                    Assert.Contains("Unexpected value.", run.Command(p[0] + " " + p[4]));
+                }
             }
         }
 
