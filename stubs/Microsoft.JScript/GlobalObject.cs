@@ -1,6 +1,5 @@
 // Stand-in for Microsoft.JScript (the JScript .NET runtime, which Mono does not ship): only the
 // global escape and unescape functions that Distropine calls, with JavaScript's rules.
-using System;
 using System.Globalization;
 using System.Text;
 
@@ -34,12 +33,12 @@ namespace Microsoft.JScript
             for (int i = 0; i < s.Length; i++)
             {
                 int code;
-                if (s[i] == '%' && i + 6 <= s.Length && s[i + 1] == 'u' && IsHex(s.Substring(i + 2, 4), out code))
+                if (s[i] == '%' && i + 6 <= s.Length && s[i + 1] == 'u' && int.TryParse(s.Substring(i + 2, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
                 {
                     sb.Append((char)code);
                     i += 5;
                 }
-                else if (s[i] == '%' && i + 3 <= s.Length && IsHex(s.Substring(i + 1, 2), out code))
+                else if (s[i] == '%' && i + 3 <= s.Length && int.TryParse(s.Substring(i + 1, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
                 {
                     sb.Append((char)code);
                     i += 2;
@@ -47,15 +46,6 @@ namespace Microsoft.JScript
                 else sb.Append(s[i]);
             }
             return sb.ToString();
-        }
-
-        private static bool IsHex(string digits, out int value)
-        {
-            value = 0;
-            foreach (char ch in digits)
-                if (Uri.IsHexDigit(ch) == false) return false;
-            value = int.Parse(digits, NumberStyles.HexNumber);
-            return true;
         }
     }
 }
