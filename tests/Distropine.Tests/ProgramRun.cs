@@ -26,6 +26,7 @@ namespace Distropine.Tests
         public readonly string Folder;
         public readonly int Port;
         private readonly Process process;
+        private readonly Thread reader;
         private readonly StringBuilder output = new StringBuilder();
         private int mark;
 
@@ -61,7 +62,8 @@ namespace Distropine.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             });
-            new Thread(ReadOutput) { IsBackground = true }.Start();
+            reader = new Thread(ReadOutput) { IsBackground = true };
+            reader.Start();
         }
 
         /// <summary>
@@ -106,6 +108,9 @@ namespace Distropine.Tests
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
+                // Once the process has ended, all it printed is read before the last look.
+                bool ended = process.HasExited;
+                if (ended) reader.Join();
                 string all = Output;
                 int found = all.IndexOf(text, mark, StringComparison.Ordinal);
                 if (found >= 0)
@@ -114,7 +119,7 @@ namespace Distropine.Tests
                     mark = found + text.Length;
                     return part;
                 }
-                if (DateTime.UtcNow > until || process.HasExited)
+                if (ended || DateTime.UtcNow > until)
                     throw new Exception(string.Format("'{0}' did not come. Output so far:\n{1}", text, all.Substring(Math.Max(0, all.Length - 3000))));
                 Thread.Sleep(100);
             }
@@ -125,15 +130,11 @@ namespace Distropine.Tests
         /// </summary>
         public string Command(string line, string until = "CMD>", int seconds = 90)
         {
-            WaitForPending();
-            Type(line);
-            return WaitFor(until, seconds);
-        }
-
-        private void WaitForPending()
-        {
+            // What came before the command is not its answer.
             Thread.Sleep(50);
             mark = Output.Length;
+            Type(line);
+            return WaitFor(until, seconds);
         }
 
         /// <summary>
