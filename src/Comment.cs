@@ -33,7 +33,7 @@ namespace Distropine {
 
                 // The constructor rejects an empty body, but a deserialized item skips the
                 // constructor, so it is checked again here.
-                if (body == null) return Validity.Error("Comment's body is empty.");
+                if (string.IsNullOrEmpty(body)) return Validity.Error("Comment's body is empty.");
                 if (body.Length > 400) return Validity.Error("Comment's body is too long.");
 
                 var u = url.TestValidity();

@@ -147,7 +147,7 @@ public static class CommonCrypto {
 	}
 
 	public static bool IsCAKey(RSAParameters candidate) {
-		return MyRsaParameters.HasEqualPks(candidate, caKey);
+		return caKey.ContainsPK() && MyRsaParameters.HasEqualPks(candidate, caKey);
 	}
 
 	public static DhtAddress NetworkId {
@@ -190,7 +190,7 @@ public static class CommonCrypto {
 
 	public static bool ContainsPK(this RSAParameters p) {
 		return	(p.Modulus			!= null)	&&
-				(p.Modulus.Length	== 128)		&&		//pro 1024bit
+				(p.Modulus.Length	== 128 || p.Modulus.Length == 256)	&&		//pro 1024bit i 2048bit
 				(p.Exponent			!= null)	&&
 				(p.Exponent.Length	>  1);
 	}
@@ -357,7 +357,7 @@ public class RsaPkHolder {
 
 	public bool ContainsPk() {
 		return	(Modulus	!= null)	&&
-				(Modulus.Length	== 128)		&&		//pro 1024bit
+				(Modulus.Length	== 128 || Modulus.Length == 256)	&&		//pro 1024bit i 2048bit
 				(Exponent		!= null)	&&
 				(Exponent.Length>  1);
 	}

@@ -109,7 +109,7 @@ namespace Distropine
 
 			DhtAddress A = GetRandom() & NullsOnes(159 - dist - 1);
 			DhtAddress B = !NullsOnes(159 - dist) & myDhtAddress;
-			DhtAddress C = Power2(159 - dist) ^ myDhtAddress;
+			DhtAddress C = Power2(159 - dist) & !myDhtAddress;
 
 			return A | B | C;
 		}

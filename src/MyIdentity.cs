@@ -116,7 +116,7 @@ namespace Distropine
 			if (!DataItem.IsValidNickname(nickname))
 				throw new ArgumentException("Nickname is too long/short or contains unallowed characters.");
 
-			var keys = new RSACryptoServiceProvider(1024);
+			var keys = new RSACryptoServiceProvider(2048);
 			RSAParameters rsaParams = keys.ExportParameters(false);
 			// A newly created identity's certificate never expires by validity.
 			var validity = TimeSpan.MaxValue;

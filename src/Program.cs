@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 
 
@@ -37,8 +38,8 @@ namespace Distropine
 		{
 			Console.WriteLine("There is no public key of CA in the cfg file.");
 
-			// Keeps prompting until a nickname and password produce a valid identity card; there
-			// is no way out except success.
+			// Keeps prompting until a nickname and password produce a valid identity card; only
+			// the end of standard input leaves the loop, as a fatal start error.
 			while (true)
 			{
 				Console.WriteLine("Going to create a new CA. Type nick & password for its identity card: ");
@@ -46,7 +47,7 @@ namespace Distropine
 				{
 					// Split() with no arguments splits on whitespace, so a password with spaces
 					// yields more than two parts and is rejected.
-					string[] line = Console.ReadLine().Split();
+					string[] line = (Console.ReadLine() ?? throw new EndOfStreamException("Standard input has ended before the CA was created.")).Split();
 					if (line.Length != 2) throw new ArgumentException("Bad number of values.");
 
 					string nick = line[0].Trim(), pwd = line[1].Trim();
@@ -56,7 +57,7 @@ namespace Distropine
 					SignedEnvelope<IdentityCard> envelope = new SignedEnvelope<IdentityCard>(idc, mi);
 					return envelope;
 				}
-				catch (Exception e)
+				catch (Exception e) when (!(e is EndOfStreamException))
 				{
 					Console.WriteLine("Probably invalid name or pwd.");
 					Console.WriteLine(e);
@@ -189,7 +190,7 @@ namespace Distropine
 				Application.Run(form);
 
 				// Application.Run returns when the form closes, so tray cleanup and UPnP disposal
-				// run before the process exits.
+				// run before the process exits; ExitCorrectly returns once UPnP is released.
 				ExitCorrectly();
 				Environment.Exit(0);
 			}
@@ -233,8 +234,8 @@ namespace Distropine
 			}
 			catch { }
 
-			// close UPnP asynchronously
-			MyAction.RunAsync(UPnP.Dispose);
+			// close UPnP, before the process ends
+			UPnP.Dispose();
 		}
 
 		public static bool ConsoleVisible

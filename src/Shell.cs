@@ -156,10 +156,10 @@ namespace Distropine
                 Console.Write("i{0} CMD>", actualNr);
 
                 var l = Console.ReadLine() ?? "";
-                // Input is lower-cased before dispatch, so command names must be registered in
-                // lower case and arguments such as nicknames, passwords and URLs reach handlers
-                // lower-cased too.
-                var cmd = l.Trim().ToLower().Split(' ');
+                // Only the command name is lower-cased before dispatch, so command names must be
+                // registered in lower case; arguments such as passwords and URLs keep their case.
+                var cmd = l.Trim().Split(' ');
+                cmd[0] = cmd[0].ToLower();
                 // Split always yields at least one element, so this check never fires; empty input
                 // is caught by the empty command name below.
                 if (cmd.Length == 0)
@@ -187,8 +187,7 @@ namespace Distropine
         }
         /// <summary>
         /// Runs the named command once for every instance by temporarily moving actualNr, then
-        /// restores it. If the subcommand throws, the restore is skipped and the current instance
-        /// stays on the one that failed.
+        /// restores it, also when the subcommand throws.
         /// </summary>
         void All(string[] cmd)
         {
@@ -201,7 +200,7 @@ namespace Distropine
             // loop.
             var actualNr = this.actualNr;
 
-            var subcmdname = cmd[1];
+            var subcmdname = cmd[1].ToLower();
             // The subcommand gets the arguments with "all" stripped, so it sees the same array
             // shape as when typed directly, e.g. "all info" passes ["info"].
             var scmd = cmd.Skip(1).ToArray();
@@ -218,7 +217,8 @@ namespace Distropine
                         actualInstance.layer2.layer1.myContact.NodeId);
                     Console.WriteLine("---------------------------------------------");
                     var subcmdact = cmds[subcmdname].Key;
-                    subcmdact(scmd);
+                    try { subcmdact(scmd); }
+                    catch { this.actualNr = actualNr; throw; }
                 }
             }
             else

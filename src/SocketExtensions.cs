@@ -12,7 +12,8 @@ namespace Distropine {
         }
         /// <summary>
         /// Begins the connect and blocks the caller for at most the timeout. On timeout it returns
-        /// without throwing, so the caller must check socket.Connected.
+        /// without throwing, so the caller must check socket.Connected; a connect that fails within
+        /// the timeout throws.
         /// </summary>
         private static void AsyncConnect(Socket socket, Func<Socket, AsyncCallback, object, IAsyncResult> connect, TimeSpan timeout) {
             var asyncResult = connect(socket, null, null);
@@ -24,6 +25,7 @@ namespace Distropine {
                     try { socket.EndConnect(asyncResult); } catch { }
                 });
             }
+            else socket.EndConnect(asyncResult);
         }
     }
 }

@@ -227,8 +227,9 @@ namespace Distropine
 			{
 				if (pm.IsRunning && state != StateType.notInit)
 				{
-					foreach (PortMapping mapping in myMappings)
-						pm.RemovePortMapping(mapping);
+					lock (mappingLocker)
+						foreach (PortMapping mapping in myMappings)
+							pm.RemovePortMapping(mapping);
 					pm.Stop();
 				}
 			}

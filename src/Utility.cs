@@ -74,7 +74,7 @@ namespace Distropine {
                 async.Add(Tuple.Create(dns, ar));
             }
             //wait for all tasks to finish
-            WaitHandle.WaitAll(async.Select(h => h.Item2.AsyncWaitHandle).ToArray());
+            foreach (var t in async) t.Item2.AsyncWaitHandle.WaitOne();
 
             var infos = new List<Contact>();
             foreach (var t in async) {

@@ -220,8 +220,8 @@ namespace Distropine.Config
 
         public override string ToString()
         {
-            // Throws if AmHolder is null, which happens when the element is missing from the file.
-            return string.Format("FunctionalMode: INTERNET, [{0}]", AmHolder.value);
+            // AmHolder is null when the element is missing from the file.
+            return string.Format("FunctionalMode: INTERNET, [{0}]", AmHolder == null ? null : AmHolder.value);
         }
 
         #region Inner types

@@ -69,11 +69,11 @@ namespace Distropine.Tests
         /// <summary>
         /// Starts a node in a new folder and answers the first start's question for the CA.
         /// </summary>
-        public static ProgramRun StartWithCa(int port)
+        public static ProgramRun StartWithCa(int port, string password = "secret")
         {
             var run = new ProgramRun(NewFolder(port), "-port=" + port);
             run.WaitFor("Type nick & password for its identity card:");
-            run.Type("ca secret");
+            run.Type("ca " + password);
             run.WaitFor("CMD>");
             return run;
         }

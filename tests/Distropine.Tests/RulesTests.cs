@@ -150,6 +150,8 @@ namespace Distropine.Tests
         {
             var fresh = Issue(DateTime.UtcNow);
             Assert.True(fresh.TestValidity().IsValid);
+            // No CA key is known in this process, so nothing counts as the CA.
+            Assert.DoesNotContain("[CA]", fresh.ToString());
             Assert.False(fresh.IsExpirating());
             Assert.True(Issue(DateTime.UtcNow.AddDays(-2.5)).IsExpirating());
             Assert.Throws<ArgumentException>(() => Issue(DateTime.UtcNow.AddDays(-4)));
@@ -171,6 +173,7 @@ namespace Distropine.Tests
         public void OnlyTheRightNicknameAndPasswordOpenTheCard()
         {
             var me = MyIdentity.CreateRandom("bob", "pw");
+            Assert.Equal(256, ((RSAParameters)me.Cert.SubjectPk).Modulus.Length);
             var idc = new IdentityCard(me, DhtAddress.GetRandom());
             Assert.Equal("bob", new MyIdentity("Bob", idc, "pw").Nickname);
             Assert.Throws<IdentityCardException>(() => new MyIdentity("bob", idc, "wrong"));

@@ -16,6 +16,8 @@ namespace Distropine.Tests
                 Assert.Contains("Actual instance is 0 (from 3 total).", run.Command("i"));
                 Assert.EndsWith("i1 CMD>", run.Command("i 1"));
                 Assert.Contains("Unexpected value. Ignored.", run.Command("i 9"));
+                // A command that fails for an instance under 'all' leaves the chosen one selected.
+                Assert.EndsWith("i1 CMD>", run.Command("all l2/lcmt localhost/page"));
                 string info = run.Command("info");
                 Assert.Contains("0.0.0.0:6141/", info);
                 Assert.Contains("My nodeID long = ", info);
@@ -125,11 +127,11 @@ namespace Distropine.Tests
         [Fact]
         public void J9_UsersLogInAndOut()
         {
-            using (var run = ProgramRun.StartWithCa(6190))
+            using (var run = ProgramRun.StartWithCa(6190, "Secret"))
             {
-                Assert.Contains("Logged-in successsfully as \"ca\".", run.Command("l2/lin ca secret"));
+                Assert.Contains("Logged-in successsfully as \"ca\".", run.Command("l2/lin ca Secret"));
                 Assert.Contains("nick=\"ca\"", run.Command("info"));
-                Assert.Contains("Identity card found, MyIdentity could not be created (bad pwd?).", run.Command("l2/lin ca wrong"));
+                Assert.Contains("Identity card found, MyIdentity could not be created (bad pwd?).", run.Command("l2/lin ca secret"));
                 Assert.Contains("No identity card found", run.Command("l2/lin nobody pw"));
                 run.Command("l2/lout");
                 Assert.Contains("Actual MyIdentity = []", run.Command("info"));
