@@ -43,10 +43,9 @@ namespace Distropine.Layer0
         // PROTECTED BY lock(openSessions)
         Dictionary<SessionId, Session> openSessions;
         /// <summary>
-        /// Hands out the live Values collection of the dictionary, not a copy, so enumerating it
-        /// while another thread adds or removes a session can throw.
+        /// A copy taken under the lock, so it can be enumerated while sessions come and go.
         /// </summary>
-        public ICollection<Session> ListSessions { get { return openSessions.Values; } }
+        public ICollection<Session> ListSessions { get { lock (openSessions) return openSessions.Values.ToList(); } }
 
         readonly MyContact myContact;
 
@@ -226,20 +225,20 @@ namespace Distropine.Layer0
                 using (var ms = new MemoryStream(recBuffer,0,recBuffer.Length))
                 {
                     ms.Position = 0;
-                    // A single read into 8 KiB: anything beyond 8192 decompressed bytes, or not
-                    // returned by the first Read, is cut off and then fails XML parsing.
-                    var buffer = new byte[8192];
-                    int readsize = 0;
+                    // The whole decompressed payload is read, however many reads it takes.
+                    var decompressed = new MemoryStream();
                     using (GZipStream gzs = new GZipStream(ms, CompressionMode.Decompress, true))
                     {
-                        readsize = gzs.Read(buffer, 0, buffer.Length);
+                        gzs.CopyTo(decompressed);
                     }
+                    var buffer = decompressed.ToArray();
+                    int readsize = buffer.Length;
                     // An empty decompressed payload is rejected here rather than handed to the XML
                     // reader.
                     if (readsize == 0) throw new Exception("No data after decompression.");
                     
-                    // Max quotas place no size limits on the binary XML reader; the 8 KiB buffer
-                    // is the only bound.
+                    // Max quotas place no size limits on the binary XML reader; the datagram's size
+                    // bounds the payload.
                     using (var reader = XmlDictionaryReader.CreateBinaryReader(buffer, 0, readsize, XmlDictionaryReaderQuotas.Max))
                     {
                         var o = serializer.ReadObject(reader); //o will be since now of type SignedPacket

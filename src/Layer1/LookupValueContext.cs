@@ -88,6 +88,7 @@ namespace Distropine.Layer1
         class ValueLookupIterationContext : LookupIterationContext
         {
             readonly LookupValueContext lc;
+            bool anyAccepted; // this peer has sent an item that OnDataItem accepted
 
             public ValueLookupIterationContext(ShortListItem item, int iterationNr, LookupValueContext lc)
                 : base(item, iterationNr, lc)
@@ -111,14 +112,16 @@ namespace Distropine.Layer1
                         iterationNr, item, value, thisIsLast);
 
                     bool reactionOK = lc.CallDataItem(value, item.contact);
+                    anyAccepted |= reactionOK;
 
-                    // A peer's answer is counted only once: on its last item, or as soon as an
-                    // item is rejected. Items before that keep the session open without touching
-                    // the counters.
-                    if (thisIsLast || !reactionOK)
+                    // A peer's answer is counted only once: on its last item, as soon as an item
+                    // is rejected, or on its first item when only one item per peer is allowed.
+                    // It counts as valued when any of its items was accepted. Items before that
+                    // keep the session open without touching the counters.
+                    if (thisIsLast || !reactionOK || !lc.AllowMultipleItemsPerPeer)
                     {
                         lc.actualAnswer++;
-                        if (reactionOK) lc.valuedAnswers++;
+                        if (anyAccepted) lc.valuedAnswers++;
                         item.state = ShortListItem.State.AnsweredValue;
 
                         log.Info("LookupValItCtext/FindProcValue: reactionOK={0} returned from OnDataItem() => ShortlistItem.state<-AnsweredValue, actualAnswer<-{1}, valuedAnswers<-{2}. return Close",

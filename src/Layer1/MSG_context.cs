@@ -20,9 +20,7 @@ namespace Distropine.Layer1 {
             log.Info("Sending request to [{0}].", partner);
 
             var request = new MsgReqPacket(requestdata);
-            // Reaching layer 0's failure path with no subscriber to OnFailed would throw a
-            // NullReferenceException.
-            layer1.layer0.Send_Receive(sessionId, request, Response, () => OnFailed());
+            layer1.layer0.Send_Receive(sessionId, request, Response, () => { if (OnFailed != null) OnFailed(); });
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace Distropine.Layer1
 		{
 			log.Info("Sending request to [{0}].", partner);
 			var ping=new PingPacket();
-			layer1.layer0.Send_Receive(sessionId, ping, Response, ()=>OnFailed());
+			layer1.layer0.Send_Receive(sessionId, ping, Response, ()=>{ if(OnFailed!=null) OnFailed(); });
 		}
 
 		private SessionAnswerReaction Response(Packet respPacket)
