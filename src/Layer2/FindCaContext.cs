@@ -35,9 +35,9 @@ namespace Distropine.Layer2
 
         public List<Contact> FoundContacts
         {
-            // Returns a copy, so callers can enumerate while lookup callbacks are still adding
-            // under the lock.
-            get { return foundContacts.ToList(); }
+            // Returns a copy taken under the lock, so callers can enumerate while lookup callbacks
+            // are still adding.
+            get { lock (foundContacts) return foundContacts.ToList(); }
         }
 
         public FindCaContext(Layer layer2)
@@ -103,7 +103,7 @@ namespace Distropine.Layer2
                         var mre = new AutoResetEvent(false);
                         waithands.Add(mre);
 
-                        // If WhenCaContactFound throws, Set is never reached and WaitAll blocks.
+                        // If WhenCaContactFound throws, Set is never reached and the wait below blocks.
                         lndc.OnFinished += (senderLndc) =>
                         {
                             WhenCaContactFound(senderLndc);
@@ -113,9 +113,9 @@ namespace Distropine.Layer2
                         lndc.Start();
                     }
 
-                    // Blocks the MOTD callback thread until every remote lookup is done. WaitAll
-                    // accepts at most 64 handles, so more than 64 uncached CAs would throw here.
-                    if (waithands.Count > 0) WaitHandle.WaitAll(waithands.ToArray());
+                    // Blocks the MOTD callback thread until every remote lookup is done, one handle
+                    // after another.
+                    foreach (var waithand in waithands) waithand.WaitOne();
                 }
             }
             finally

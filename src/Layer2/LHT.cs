@@ -422,9 +422,9 @@ namespace Distropine.Layer2
         }
 
         /// <summary>
-        /// <para>Selects IDataItemEnvelope objekts, whose data item has the specified key and type. (LhtEnvelope may also have other key.)</para>
+        /// <para>Selects IDataItemEnvelope objekts, whose data item has the specified key and type.</para>
         /// <para>Must do first grouping according to shortkey first!!!! - at least
-        ///  the first [magnitude] bits of key must be the same as the entries' shorkey</para>
+        ///  the first [magnitude] bits of key must be the same as the entries' shorkey; the full key is compared after it</para>
         /// </summary>
         /// <typeparam name="T">type of dataitem - must not be DataItem type</typeparam>
         /// <param name="key">key of dataitems</param>
@@ -434,12 +434,13 @@ namespace Distropine.Layer2
             if (typeof(T) == typeof(DataItem)) throw new InvalidOperationException("Type param must not be DataItem.");
             DateTime now = DateTime.UtcNow;
 
-            // The stored envelope Key holds only this first component, so matches are coarse.
-            // Callers must still compare the full key, as Select1 and Select do.
+            // The stored envelope Key holds only this first component, so it only narrows the
+            // search; the item's full key decides.
             var shortkey = key[0];
 
             var objS0 = from lhtenv in this.db.Query<LhtEnvelope<T>>()
                         where lhtenv.Key == shortkey
+                        where lhtenv.Content.Content.Key == key
                         where lhtenv.ValidTo > now
                         select lhtenv;
 
@@ -462,6 +463,7 @@ namespace Distropine.Layer2
 
             var objS0 = from lhtenv in this.db.Query<LhtEnvelope>()
                         where lhtenv.Key == shortkey
+                        where lhtenv.ContentDi.Content.Key == key
                         select lhtenv;
 
             DateTime now = DateTime.UtcNow;

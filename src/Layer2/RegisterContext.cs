@@ -61,7 +61,7 @@ namespace Distropine.Layer2
         public event Action<Contact, RegistrationResp> OnCaResponds;
 
         /// <summary>
-        /// Set when a CA response has been served successfully.
+        /// Set when a CA response has been served successfully, or when the CA search has finished.
         /// </summary>
         private bool finished;
 
@@ -341,9 +341,11 @@ namespace Distropine.Layer2
         private void WhenCaSearchFinished(FindCaContext fcac)
         {
             // Waits for the CA exchange in flight, if any, so OnFinished is not raised while a
-            // response is still being served. The event is not set again afterwards, so any
-            // handler arriving later blocks.
+            // response is still being served. A handler arriving later skips its CA and releases
+            // the event again.
             oneRegAtTime.WaitOne();
+            finished = true;
+            oneRegAtTime.Set();
 
             CallFinished();
         }        
