@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Text;
+using System.IO;
 
 using Newtonsoft.Json;
 
@@ -29,16 +30,18 @@ namespace Distropine.Layer3
 
         static string htmlOKxmlHeader = "HTTP/1.1 200 OK\r\n"+
             "Content-Language: en\r\n"+
-            "Content-Type: text/xml; charset=utf-8\r\n"+
+            "Content-Type: application/json; charset=utf-8\r\n"+
             "Content-Length: {0}\r\n" +
             "\r\n";
         static string htmlBadRequestHeader =
             "HTTP/1.1 400 Bad Request\r\n"+
-            "Connection: Close\r\n";
+            "Connection: Close\r\n" +
+            "\r\n";
 
          static string htmlServerErrorHeader =
             "HTTP/1.1 500 Internal Server Error\r\n" +
-            "Connection: Close\r\n";
+            "Connection: Close\r\n" +
+            "\r\n";
 
         private System.Net.Sockets.TcpListener listener;
         private Random taskIdGenerator;
@@ -93,7 +96,7 @@ namespace Distropine.Layer3
                 {
                     // The id only tags log lines for one request and lies in 0..999, so ids can
                     // repeat.
-                    serverTaskId = taskIdGenerator.Next() % 1000;
+                    lock (taskIdGenerator) serverTaskId = taskIdGenerator.Next() % 1000;
                 } while (ResolveData(ns, buf, serverTaskId));
             }
             catch (Exception e)
@@ -115,8 +118,7 @@ namespace Distropine.Layer3
             int readcount = ns.Read(buf, 0, buf.Length);
             if (readcount <= 0)
                 return false;
-            // Body length is counted in decoded ASCII characters against Content-Length, which
-            // matches the byte count only for single-byte content.
+            // The head is ASCII, so each byte is one character and indexes match the buffer.
             var requeststr = Encoding.ASCII.GetString(buf, 0, readcount);
             var match = httphead_parser.Match(requeststr);
             if (!match.Success)
@@ -135,23 +137,23 @@ namespace Distropine.Layer3
 
             httpxmlstart += 4;
 
-            StringBuilder sb = new StringBuilder(requeststr.Substring(httpxmlstart));
-            // Reads continue until at least contentlength characters are gathered; any extra data
+            var body = new MemoryStream();
+            body.Write(buf, httpxmlstart, readcount - httpxmlstart);
+            // Reads continue until at least contentlength bytes are gathered; any extra data
             // from a following request is kept in this body rather than left for the next loop.
-            while (sb.Length < contentlength)
+            while (body.Length < contentlength)
             {
                 readcount = ns.Read(buf, 0, buf.Length);
                 if (readcount <= 0)
                     throw new Exception("Unable to read remaining part the request.");
-                requeststr = Encoding.ASCII.GetString(buf, 0, readcount);
-                sb.Append(requeststr);
+                body.Write(buf, 0, readcount);
             }
+            // The whole body is decoded at once, so no UTF-8 character is split between reads.
+            StringBuilder sb = new StringBuilder(Encoding.UTF8.GetString(body.ToArray()));
 
-            log.Info("{0}/ResolveData: [{1}]", serverTaskId, sb.Replace("\n",""));
+            log.Info("{0}/ResolveData: [{1}]", serverTaskId, sb.ToString().Replace("\n",""));
             bool closeNow;
-            // The trailing blank line is sent after the body and is not counted in the
-            // Content-Length header.
-            var reply = ResolveRequest(sb.ToString(), serverTaskId, out closeNow) + "\r\n\r\n";
+            var reply = ResolveRequest(sb.ToString(), serverTaskId, out closeNow);
             log.Info("{0}/ResolveData: closeNow=({1}) contentLength=({2}), sendingThis:\n{3}", serverTaskId, closeNow, reply.Length, reply);
             var bs = Encoding.UTF8.GetBytes(reply);
             log.Info("{0}/ResolveData: Writing {0} bytes to stream.", bs.Length);
@@ -182,8 +184,7 @@ namespace Distropine.Layer3
             {
                 log.WarningException("{0}/ResolveRequest: Returning BadRequestHeader. Error in parsing of request [{1}].",
                     e, serverTaskId, reqstr.Replace("\r\n"," "));
-                // A parse failure returns 400 but leaves close_immediately false, so the
-                // connection stays open.
+                close_immediately = true;
                 return htmlBadRequestHeader;
             }
             try

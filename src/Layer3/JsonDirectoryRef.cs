@@ -37,8 +37,8 @@ namespace Distropine.Layer3
 
         public override string ToString()
         {
-            // Throws if children is still null, which it is until a lookup has filled it.
-            return String.Format("{0} showUrl=\"{1}\", type=({2}) children:{3}", GetType().Name, showurl, type, children.Length);
+            // children is null until a lookup has filled it.
+            return String.Format("{0} showUrl=\"{1}\", type=({2}) children:{3}", GetType().Name, showurl, type, children == null ? 0 : children.Length);
         }
 
     }

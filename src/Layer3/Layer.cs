@@ -203,7 +203,7 @@ namespace Distropine.Layer3
                 }
                 catch (Exception ex)
                 {
-                    return JsonResponse.Error(layer2.identityWrapper.Identity, ex.Message);
+                    return JsonResponse.Error(layer2.identityWrapper.Identity, "{0}", ex.Message);
                 }
             }
 
@@ -251,7 +251,7 @@ namespace Distropine.Layer3
             }
             catch (Exception ex)
             {
-                return JsonResponse.Error(layer2.identityWrapper.Identity, ex.Message);
+                return JsonResponse.Error(layer2.identityWrapper.Identity, "{0}", ex.Message);
             }
         }
 

@@ -50,10 +50,11 @@ namespace Distropine.Tests
             using (var run = ProgramRun.StartWithCa(6310))
             {
                 Login(6310, "ca", "secret");
-                var stored = ProgramRun.Request(6310, "<store url=\"www.example.com%2Fpage2\">Body%20text%20%u0161</store>");
+                // A line break and a character sent as UTF-8 arrive as they were sent.
+                var stored = ProgramRun.Request(6310, "<store url=\"www.example.com%2Fpage2\">Body\n%u0161%20\u0161</store>");
                 Assert.True((bool)stored["isOk"]);
                 Assert.Equal("ca", (string)stored["userIdentity"]);
-                run.Until("l2/lht", answer => answer.Contains("CMT: www.example.com/page2") && answer.Contains("Body%20text%20%u0161"));
+                run.Until("l2/lht", answer => answer.Contains("CMT: www.example.com/page2") && answer.Contains("Body%0A%u0161%20%u0161"));
 
                 ProgramRun.Request(6310, "<logout/>");
                 var refused = ProgramRun.Request(6310, "<store url=\"www.example.com%2Fpage3\">Anonymous</store>");

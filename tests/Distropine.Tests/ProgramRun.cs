@@ -206,7 +206,7 @@ namespace Distropine.Tests
             {
                 var stream = client.GetStream();
                 stream.ReadTimeout = 30000;
-                byte[] request = Encoding.ASCII.GetBytes(string.Format("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: {0}\r\n\r\n{1}", body.Length, body));
+                byte[] request = Encoding.UTF8.GetBytes(string.Format("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: {0}\r\n\r\n{1}", Encoding.UTF8.GetByteCount(body), body));
                 stream.Write(request, 0, request.Length);
 
                 var received = new StringBuilder();
@@ -219,7 +219,12 @@ namespace Distropine.Tests
                     {
                         int status = int.Parse(text.Substring(9, 3));
                         var length = Regex.Match(text.Substring(0, headEnd), "Content-Length: (\\d+)");
-                        if (!length.Success) return Tuple.Create(status, (JObject)null);
+                        if (!length.Success)
+                        {
+                            // With no length, the answer ends when the server closes the connection.
+                            while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                            return Tuple.Create(status, (JObject)null);
+                        }
                         string content = text.Substring(headEnd + 4);
                         if (Encoding.UTF8.GetByteCount(content) >= int.Parse(length.Groups[1].Value))
                             return Tuple.Create(status, JObject.Parse(content));
