@@ -1,264 +1,286 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Collections;
-using System.Threading;
 
-namespace Distropine.Layer1
-{
-    /// <summary>
-    /// Resource is an array of Buckets objects. Each of them is ment to contain K enclosed contact objects.
-    /// Ordered by The Rule.
-    /// </summary>
-    class Bucket
-    {
-        /// <summary>
-        /// Single bucket only contains nodes with specific set of ID's prefixes.
-        /// One big-block of buckets is Buckets class which calls Bucket's method. Buckets created when instance is created.
-        /// </summary>
-        public Bucket(Buckets parent, int id)
-        {
-            this.parent = parent;
-            this.id = id;
-            // count holds only real contacts; the empty head item is not counted.
-            count = 0; //0 elements means 1 element in head, i.e. via function next.
-            linkedHead = new BucketItem();
-            replacementCache = new LinkedList<Contact>();
-            locker = new ReaderWriterLockSlim();
-        }
+namespace Distropine.Layer1 {
+	public class Buckets {
+		public Layer1.Layer layer1;
 
-        private readonly Buckets parent; //the buckets to which the bucket belongs and uses its algorithms from, constant
-        private readonly int id; //bucket id (number), constant
-        private BucketItem linkedHead; //empty head item; the first real item is the least recently seen one, the last one the most recently seen.
-        private LinkedList<Contact> replacementCache; //Aka SL; Only one item can have the same NodeId at a given time.
-        private int count; //items in linkedHead bigger by one.
+		MyLogger log;
 
-        private ReaderWriterLockSlim locker;
-        public ReaderWriterLockSlim Locker { get { return locker; } }
+		Bucket[] buckets;
 
-        public int Count { get { return count; } }
+		public event Action<Contact> OnNewContactInBucket;
 
-        /// <summary>
-        /// Copies the last (at most alpha) items to the given list. The one defined as the last in the rule.
-        /// </summary>
-        public void LastFromBucket(List<Contact> list, int alpha)
-        {
-            //set now and tail. Use the fact they are next each other. So the tail is with less then alpha in front.
-            BucketItem now = linkedHead, tail = now;
-            // The lead pointer starts alpha steps ahead, so when it hits the end the trailing
-            // pointer is alpha items before it. For 5 items and alpha 2, the last 2 items are
-            // copied. With alpha of at least count, every item is copied.
-            int i = 0;
-            //move now alpha times
-            while (now.next != null && i < alpha)
-            {
-                now = now.next;
-                i++;
-            }
-            //move the both until we reach the end of the list
-            while (now.next != null)
-            {
-                now = now.next;
-                tail = tail.next;
-            }
-            //move the tail till the end of the entire list
-            while (now != tail)
-            {
-                tail = tail.next;
-                var found = tail.contact;
-                list.Add(found);
-            }
-        }
+		public Buckets(Layer1.Layer layer1) {
+			this.layer1 = layer1;
 
-        /// <summary>
-        /// Used by layer1.buckets.ThisIsAlive() method, implements PING method.
-        /// Bucket implementation of the Rule and algorithm using replacement cache described at the end of 2.2.
-        /// </summary>
-        /// <param name="c"> must not be null</param>
-        /// <returns>
-        /// - false - if the new contact is enclosed in the bucket cause its bucket already contained that item, and item has been replaced but not really added
-        /// - true
-        /// </returns>
-        public bool AddContact(Contact c)
-        {
-            //1. Find contact that node id is `node`
-            int idInBucket;
-            // LookupId returns the item before the match, so a matching contact can be unlinked in
-            // place.
-            BucketItem current = LookupId(linkedHead, c.NodeId, out idInBucket);
-            //if it exists then remove it and add it at the end.
-            if (current.next != null) //equal c, at least if NodeId are equal (rule) [POINT 2.1. in white-book]
-            {
-                var found = current.next;
-                current.next = found.next;
-                found.next = null;
-                found.lastAliveCheck = DateTime.UtcNow;
-                // Moves to the current end so the refreshed contact goes last, as the most
-                // recently seen one.
-                for (; current.next != null; current = current.next) ;
-                current.next = found;
-                return false;
-            }
-            //2. If not, check if bucket is full; if not, simply add at the end and exit(so we know the last item now, not like in 1. when we stand somewhere)
-            if (idInBucket < Consts.k)
-            {
-                current.next = new BucketItem(c);
-                count++;
-                return true;
-            }
-            //3. Contact isn't in the bucket and the bucket is full; check out if the new contact NodeId is in the replacemen cache.
-            //3.1. (POINT 2.2. in white-book term) if yes then add it to the replacement cache as the last item
-            //3.2. if removed an existing item from the replacement cache then add a new item to the replacement cache as the last item
-            var contained = replacementCache.Select(t => t.NodeId).Contains(c.NodeId);
-            AddToReplacementCache(c);
-            return contained;
-        }
+			log = new MyLogger(1m, layer1.myContact, GetType());
 
-        ///<summary>
-        /// Removes contact c from the bucket and fills the freed place with an item from the replacement cache.
-        /// Used by layer1.buckets.ThisIsDead() method.
-        ///</summary>
-        public void RemoveContact(Contact c)
-        {
-            //1. Find contact that node id is `c.NodeId`
-            int idInBucket;
-            BucketItem current = LookupId(linkedHead, c.NodeId, out idInBucket);
-            var found = current.next;
-            if (found != null)
-            {
-                //2. Extract and remove contact from the main bucket.
-                current.next = found.next;
-                --count;
-                //3. Extract and remove first item from the replacement cache.
-                //4. Add it at the end of the main bucket.
-                while (true)
-                {
-                    if (replacementCache.Count > 0)
-                    {
-                        var extr = replacementCache.First.Value;
-                        replacementCache.RemoveFirst();
-                        // The search starts at the current position, not the head, so a cache
-                        // contact whose id already sits earlier in the bucket is not found and can
-                        // be added twice.
-                        current = LookupId(current, extr.NodeId, out idInBucket);
-                        found = current.next;
-                        if (found == null)
-                        {
-                            current.next = new BucketItem(extr);
-                            ++count;
-                            break;
-                        }
-                        else
-                            continue;
-                    }
-                    else
-                        break;
-                }
-            }
-        }
+			buckets = new Bucket[160];
+			for (int i = 0; i < buckets.Length; i++)
+				buckets[i] = new Bucket(this, i);
+		}
 
-        ///<summary>
-        /// Applies the cache's rule in the manner described in [white-book, 2.2., end]
-        ///</summary>
-        private void AddToReplacementCache(Contact c)
-        {
-            if (c == null)
-                throw new ArgumentNullException();
 
-            //1. Search for it and remove, because the cache has to be distinct
-            //(so in the new situation the newy added contact stands in front of any other it "same old" in the cache)
-            var ofAny = replacementCache.Where(x => x.NodeId == c.NodeId).ToArray(); //saved to mutable sequence to prevent from double enumeration of enumerable LinkedList
-            // Any old copy of this id is removed first, so each NodeId appears in the cache at
-            // most once.
-            foreach (var e in ofAny)
-                replacementCache.Remove(e);
-            //2. Add it
-            replacementCache.AddFirst(c);
-            // we want to have up to K nodes in replacement cache
-            if (replacementCache.Count > Consts.k)
-                replacementCache.RemoveLast();
-        }
+		/// <summary>
+		/// Number of contacts in a bucket.
+		/// </summary>
+		/// <param name="i">Num of bucket (159 is nearest to us, 0 is totally unrelated)</param>
+		/// <returns></returns>
+		public int this[int i] {
+			get {
+				Bucket b = buckets[i];
+				b.Locker.EnterReadLock();
+				try {
+					return b.Count;
+				} finally {
+					b.Locker.ExitReadLock();
+				}
+			}
+		}
 
-        /// <summary>
-        /// Finds such item, contact of which has given NodeId and returns item before the item that
-        /// we are looking for. Also sets Id number of the founded item putting it to itemId (by reference).
-        /// </summary>
-        private BucketItem LookupId(BucketItem itemToStart, DhtAddress id, out int itemId)
-        {
-            // If the id is not found, this returns the last item and itemId equals the item count.
-            BucketItem temp = itemToStart;
-            BucketItem current = itemToStart.next;
-            itemId = 0;
-            while (current != null)
-            {
-                // itemId is 1-based: the first real item after the start gives 1.
-                itemId++;
-                if (current.contact.NodeId == id)
-                {
-                    break;
-                }
-                else
-                {
-                    temp = current;
-                    current = current.next;
-                }
-            }
-            return temp;
-        }
 
-        public IEnumerable<Contact> AsEnumerable()
-        {
-            var current = linkedHead.next;
-            while (current != null)
-            {
-                yield return current.contact;
-                current = current.next;
-            }
-        }
+		public void ThisIsAlive(Contact c) {
+			if (c == null)
+				throw new ArgumentNullException();
+			// Our own id is never placed in a bucket; GetDist of an id with itself would not name
+			// a meaningful bucket.
+			if (c.NodeId == layer1.myContact.NodeId)
+				return;
 
-        public Contact[] GetReplacementCache()
-        {
-            return replacementCache.ToArray();
-        }
+			int num = DhtAddress.GetDist(layer1.myContact.NodeId, c.NodeId);
 
-        internal bool IsEmpty()
-        {
-            return linkedHead.next == null;
-        }
-    }
+			Bucket b = buckets[num];
+			b.Locker.EnterWriteLock();
+			bool found;
+			try {
+				found = b.AddContact(c);
+			} finally {
+				b.Locker.ExitWriteLock();
+			}
 
-    /// <summary>
-    /// Single bucket item in a linked list
-    /// </summary>
-    class BucketItem
-    {
-        public Contact contact;
-        public DateTime lastAliveCheck; //time from last checking up w/ PING
-        public int NotCheckedInterval
-        {
-            get
-            {
-                // Before the first alive check lastAliveCheck is MinValue, and seconds since then
-                // overflow int, so the cast value is undefined.
-                return (int)DateTime.UtcNow.Subtract(lastAliveCheck).TotalSeconds;
-            }
-        }
-        public BucketItem next;//Next item in linked list.
-        public BucketItem() //gets empty space before first nonempty contact.
-        {
-            next = null;
-            contact = null;
-        }
-        public BucketItem(Contact contact) //empty space after, contact
-        {
-            this.contact = contact;
-            // A new contact counts as just seen, so its check interval starts at zero.
-            lastAliveCheck = DateTime.UtcNow; //yes, it should be here.
-            next = null;
-        }
-        public override string ToString()
-        {
-            return string.Format("BucketItem [{0}], NotCheckedInterval={1} secs, Next={2}", contact, NotCheckedInterval, next != null ? "item" : "null");
-        }
-    }
+			// The event is raised outside the write lock and asynchronously, so handlers cannot
+			// block or re-enter this bucket while it is locked.
+			if (found)
+				MyAction.RunAsync(OnNewContactInBucket, c);
+		}
+
+		public void ThisIsDead(Contact c) {
+			if (c == null)
+				throw new ArgumentNullException();
+			log.Info("ThisIsDead({0})", c);
+			if (c.NodeId == layer1.myContact.NodeId)
+				return;
+
+			int num = DhtAddress.GetDist(layer1.myContact.NodeId, c.NodeId);
+
+			Bucket b = buckets[num];
+			b.Locker.EnterWriteLock();
+			try {
+				b.RemoveContact(c);
+			} finally {
+				b.Locker.ExitWriteLock();
+			}
+		}
+
+
+		/// <summary>
+		/// Finds contacts, close to centralId, sorted by closeness, not checking if they are alive.
+		/// </summary>
+		/// <param name="centralId"></param>
+		/// <param name="maxLength">k by default.</param>
+		/// <returns></returns>
+		public IEnumerable<Contact> GetNearIds(DhtAddress centralId, int maxLength = 0) {
+			if (maxLength <= 0) // sane default: k
+				maxLength = Consts.k;
+
+			// we have the same 'number' for all the XOR distances. we have it from bucket 0. rotating buckets we also rotate XORs dists obtained.
+
+			// comparer (comparing distances)
+			DhtAddress.Comparer comparer = new DhtAddress.Comparer(centralId);
+
+			int num = DhtAddress.GetDist(layer1.myContact.NodeId, centralId);
+
+			// result
+			List<Contact> sortedContacts = new List<Contact>(maxLength);
+
+			// first we need to get maxLength contacts from the entire bucket list
+			for (int bi = 0; bi < 160; bi++) {
+				// Buckets are visited starting at the one the key falls into and wrapping modulo
+				// 160, so with num 158 the order is 158, 159, 0, 1, and so on up to 157.
+				Bucket currentBucket = buckets[(num + bi) % 160];
+				IEnumerable<Contact> nearFromBucket;
+				// When the remaining room is at least the bucket size the whole bucket is taken
+				// unsorted; otherwise only the closest contacts to centralId that still fit are
+				// taken, ordered by the comparer.
+				if (maxLength - sortedContacts.Count >= currentBucket.Count) {
+					nearFromBucket = currentBucket.AsEnumerable();
+				} else {
+					nearFromBucket = currentBucket.AsEnumerable().OrderBy(c => c.NodeId, comparer).Take(maxLength - sortedContacts.Count);
+				}
+
+				// The enumerations above are deferred, so the bucket is actually read here under
+				// the read lock; the Count checked above is read without the lock and can be
+				// stale.
+				currentBucket.Locker.EnterReadLock();
+				try {
+					sortedContacts.AddRange(nearFromBucket);
+				} finally {
+					currentBucket.Locker.ExitReadLock();
+				}
+				// The result is only as ordered as the buckets were visited; contacts from one
+				// whole bucket are appended unsorted.
+				if (sortedContacts.Count >= maxLength) {
+					break;
+				}
+			}
+
+			IEnumerable<Contact> res = sortedContacts;
+			return res;
+		}
+
+		/// <summary>
+		/// Checks if a node with the specifid NodeID would be within the k (by default) closest contacts.
+		/// </summary>
+		/// <param name="centralKey"></param>
+		/// <param name="nodeId">You can skip, then local NodeID is used.</param>
+		/// <param name="diameterSize">K by default.</param>
+		/// <param name="except">Addresses not participating the the 'closeness comparison'. Such addresses e.g. are not alive.</param>
+		/// <returns></returns>
+		public bool IsNodeInKeyDiameter(DhtAddress centralKey, DhtAddress nodeId = default(DhtAddress), int diameterSize = 0, params DhtAddress[] except) {
+			if (diameterSize <= 0) // sane default: k
+				diameterSize = Consts.k;
+
+			// if nodeId is default, then we assume local NodeId
+			if (nodeId == default(DhtAddress))
+				nodeId = layer1.myContact.NodeId;
+
+			// the k around the key (among which nodeId must not add lonely)
+			DhtAddress[] nearNodes = GetNearIds(centralKey, diameterSize).Select(c => c.NodeId).Except(except).Where(nearNode => nearNode != nodeId).ToArray();
+
+			// if there are < k nodes, then we're accepting everything, otherwise we accept only what fits into the k
+			bool res = nearNodes.Length < diameterSize || nearNodes.Any(nearNode => centralKey.CompareDists(nearNode, nodeId) == 1);
+			return res;
+		}
+
+		/// <summary>
+		/// Checks if there is no other contact which is closer to the id than our suggestion.
+		/// </summary>
+		/// <param name="centralId">
+		/// We check for my contact only.
+		/// Signature excludes id, because in a sense we have lower capability than the other nodes: our bucket lists are smaller.
+		/// </param>
+		/// <param name="closestCandidate"></param>
+		/// <returns></returns>
+		public bool IsNodeClosest(DhtAddress centralId, DhtAddress closestCandidate, params DhtAddress[] except) {
+			// ok, we are close to id. is there a contact who is closer?
+
+			// which bucket did the id hit?
+			int num = DhtAddress.GetDist(layer1.myContact.NodeId, centralId);
+
+			// search the bucket by hand
+			Bucket b = buckets[num];
+			b.Locker.EnterReadLock();
+			try {
+				// check if we are the closest (we only have to check this bucket)
+				bool res = b.AsEnumerable().Select(c => c.NodeId).Except(except).All(fromBucket => centralId.CompareDists(fromBucket, closestCandidate) == 1);
+				return res;
+			} finally {
+				b.Locker.ExitReadLock();
+			}
+		}
+
+		/// <summary>
+		/// Contacts to use in next lookup request's step.
+		/// </summary>
+		/// <param name="alpha"></param>
+		/// <param name="findId"></param>
+		/// <returns></returns>
+		public IEnumerable<Contact> ForLookup(int alpha, DhtAddress findId) {
+			// A zero or negative alpha would ask for no contacts at all.
+			if (alpha <= 0)
+				throw new ArgumentException();
+
+			List<Contact> res = new List<Contact>(alpha);
+
+			// we have the same 'number' for all the XOR distances. we have it from bucket 0. rotating buckets we also rotate XORs dists obtained.
+			int num;
+
+			num = DhtAddress.GetDist(layer1.myContact.NodeId, findId);
+
+			// we've put findId here before
+			{
+				Bucket b = buckets[num];
+				b.Locker.EnterReadLock();
+				try {
+					b.LastFromBucket(res, alpha);
+				} finally {
+					b.Locker.ExitReadLock();
+				}
+			}
+
+
+			// popping contacts below
+			int down = num;
+			// Buckets below num are taken first, then those above, until alpha contacts are
+			// collected or bucket 0 and bucket 159 are reached.
+			while (res.Count < alpha && down > 0) {
+				Bucket b = buckets[--down];
+
+				b.Locker.EnterReadLock();
+				try {
+					b.LastFromBucket(res, alpha - res.Count);
+				} finally {
+					b.Locker.ExitReadLock();
+				}
+			}
+
+
+			// popping contacts above
+			int up = num;
+			while (res.Count < alpha && up < 159) {
+				Bucket b = buckets[++up];
+
+				b.Locker.EnterReadLock();
+				try {
+					b.LastFromBucket(res, alpha - res.Count);
+				} finally {
+					b.Locker.ExitReadLock();
+				}
+			}
+
+			// Too few known contacts triggers a background bootstrap; the short list is still
+			// returned to the caller.
+			if (res.Count < alpha) {
+				log.Info("ForLookup: Cannot collect enough contacts. Trying to run bootstrap.");
+				MyAction.RunAsync(new Action(layer1.Bootstrap)); // re-bootstrap for 'more than keyDiameter'
+			}
+
+			return res;
+		}
+
+		/// <summary>
+		/// Returns contact and replacement lists for given bucket. For debugging/GUI purposes.
+		/// </summary>
+		/// <param name="id">Number of bucket from 0 (totally unrelated) to 159 (nearest).</param>
+		/// <returns></returns>
+		public Tuple<Contact[], Contact[]> BucketsForListing(int id) {
+			// Only 160 buckets exist, numbered 0 to 159.
+			if (id < 0 || id > 159)
+				throw new ArgumentException();
+
+			Bucket b = buckets[id];
+			b.Locker.EnterReadLock();
+			try {
+				Contact[] cts = b.AsEnumerable().ToArray();
+
+				Contact[] repl = b.GetReplacementCache();
+
+				return new Tuple<Contact[], Contact[]>(cts, repl);
+			} finally {
+				b.Locker.ExitReadLock();
+			}
+		}
+	}
 }
