@@ -40,7 +40,7 @@ namespace Distropine.Layer2
 
             this.dblock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
-            this.db = DatabaseAcceess.PrepareDb(instanceName);
+            this.db = DatabaseAccess.PrepareDb(instanceName);
         }
 
         public void Bootstrap()
@@ -66,7 +66,7 @@ namespace Distropine.Layer2
                     if (lhtenv.ValidTo < dtnow)
                     {
                         log.Info("FillReplicationQueue: Delteing expired LhtEnvelope object: [{0}].", lhtenv);
-                        DatabaseAcceess.Delete(db, lhtenv);
+                        DatabaseAccess.Delete(db, lhtenv);
                         continue;
                     }
 
@@ -74,7 +74,7 @@ namespace Distropine.Layer2
                     if (!v.IsValid)
                     {
                         log.Warning("FillReplicationQueue: Deleting invalid LhtEnvelope object found in db: [{0}]. Reason of invalidity: [{1}].", lhtenv, v.Msg);
-                        DatabaseAcceess.Delete(db, lhtenv);
+                        DatabaseAccess.Delete(db, lhtenv);
                         continue;
                     }
 
@@ -197,7 +197,7 @@ namespace Distropine.Layer2
                 try
                 {
                     foreach (var lhtenv in lhtenvsExpired)
-                        DatabaseAcceess.Delete(db, lhtenv);
+                        DatabaseAccess.Delete(db, lhtenv);
                 }
                 finally { dblock.ExitWriteLock(); }
 
@@ -253,7 +253,7 @@ namespace Distropine.Layer2
                                     where a.di.CreatorPeer != myDhtAddress
                                     select a.lhtenv;
                     foreach (LhtEnvelope lhtenv in dataitems)
-                        DatabaseAcceess.Delete(this.db, lhtenv);
+                        DatabaseAccess.Delete(this.db, lhtenv);
                 }
                 finally { dblock.ExitWriteLock(); }
             }
@@ -343,7 +343,7 @@ namespace Distropine.Layer2
                     log.Info("Add: LHT already contains dataItem [{0}] - only refreshing last store refresh date.", signenv);
                     //we only update the LastStoreRefresh date
                     oldversion.LastStoreRefresh = now;
-                    DatabaseAcceess.Store(this.db, oldversion);
+                    DatabaseAccess.Store(this.db, oldversion);
                     return false; //data item was not added, refreshed only
                 }
 
@@ -352,13 +352,13 @@ namespace Distropine.Layer2
                 var dielnew = new LhtEnvelope<T>(signenv);
                 // The new version is stored before the old one is deleted, so the item is never
                 // absent under the write lock.
-                DatabaseAcceess.Store(this.db, dielnew);
+                DatabaseAccess.Store(this.db, dielnew);
 
                 if (oldversion != null)
                 {
                     //an old version will be deleted
                     log.Info("Add: Deleting older version: [{0}].", oldversion);
-                    DatabaseAcceess.Delete(this.db, oldversion);
+                    DatabaseAccess.Delete(this.db, oldversion);
                 }
                 else
                 {
@@ -416,7 +416,7 @@ namespace Distropine.Layer2
                     this.replicationQueue.Clear();
                 var lhtenvs = db.Query<LhtEnvelope>();
                 foreach (var lhtenv in lhtenvs)
-                    DatabaseAcceess.Delete(db, lhtenv);
+                    DatabaseAccess.Delete(db, lhtenv);
             }
             finally { dblock.ExitWriteLock(); }
         }

@@ -195,7 +195,7 @@ namespace Distropine.Layer2 {
 		/// <param name="suggestedPort"></param>
 		/// <returns></returns>
 		private MyContact GetMyContact(int suggestedPort) {
-			using (var container = DatabaseAcceess.PrepareDb(instanceName)) {
+			using (var container = DatabaseAccess.PrepareDb(instanceName)) {
 				// A non-positive port falls back to 5721.
 				suggestedPort = (suggestedPort > 0) ? suggestedPort : 5721;
 
@@ -228,7 +228,7 @@ namespace Distropine.Layer2 {
 				// Integer division truncates to whole seconds, so 1999 ms is logged as 1s.
 				log.Info("MyContact object generated in [{0}s]. Storing to db.", stopWatch.ElapsedMilliseconds / 1000);
 
-				DatabaseAcceess.Store(container, mn);
+				DatabaseAccess.Store(container, mn);
 				return mn;
 			}
 		}

@@ -10,9 +10,9 @@ using Distropine.Layer3;
 
 namespace Distropine
 {
-    static class DatabaseAcceess
+    static class DatabaseAccess
     {
-        static MyLogger log = new MyLogger(0, null, typeof(DatabaseAcceess));
+        static MyLogger log = new MyLogger(0, null, typeof(DatabaseAccess));
 
         static public IObjectContainer PrepareDb(string instanceName)
         {
