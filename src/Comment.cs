@@ -34,7 +34,7 @@ namespace Distropine {
                 // The constructor rejects an empty body, but a deserialized item skips the
                 // constructor, so it is checked again here.
                 if (string.IsNullOrEmpty(body)) return Validity.Error("Comment's body is empty.");
-                if (body.Length > 400) return Validity.Error("Comment's body is too long.");
+                if (body.Length > Consts.MaxBodyLength) return Validity.Error("Comment's body is too long.");
 
                 var u = url.TestValidity();
                 if (!u.IsValid) return Validity.Error("Comment's URL is not in valid form. {0}", u.Msg);

@@ -140,7 +140,7 @@ public static class CommonCrypto {
 		if (pk == null || !pk.ContainsPk())
 			throw new ArgumentNullException();
 
-		caProvider = new RSACryptoServiceProvider(1024);
+		caProvider = new RSACryptoServiceProvider(Consts.RsaKeySize);
 		caProvider.ImportParameters((RSAParameters) pk);
 		caKey		= caProvider.ExportParameters(false);
 		networkId	= DhtAddress.Create(pk);
@@ -157,7 +157,7 @@ public static class CommonCrypto {
 	}
 	
 	public static RSAParameters GetRandomRsaKeys() {
-		using (var rsa = new RSACryptoServiceProvider(1024)) {
+		using (var rsa = new RSACryptoServiceProvider(Consts.RsaKeySize)) {
 			return rsa.ExportParameters(true);
 		}
 	}
@@ -176,7 +176,7 @@ public static class CommonCrypto {
 		if (pk == null || !pk.ContainsPk())
 			throw new ArgumentException("Invalid PK.");
 	
-		using (var verifier = new RSACryptoServiceProvider(1024)) {
+		using (var verifier = new RSACryptoServiceProvider(Consts.RsaKeySize)) {
 			verifier.ImportParameters(pk);
 
 			byte[] hashed = HashSerialized(typedObject);
@@ -221,7 +221,7 @@ public static class CommonCrypto {
 			throw new ArgumentNullException();
 
 		var aes = new AesManaged();
-		aes.KeySize = 128;
+		aes.KeySize = Consts.AesKeySize;
 
 		using (var pbkdf2 = new Rfc2898DeriveBytes(pwd, salt, 1000)) {
 			aes.Key = pbkdf2.GetBytes(aes.Key.Length);

@@ -111,7 +111,7 @@ namespace Distropine
                 if (_rsa == null) // sk is set only in constructor => it cannot change => doesn't require lock
                 {
                     // The key size is replaced by the imported parameters.
-                    _rsa = new RSACryptoServiceProvider(1024);
+                    _rsa = new RSACryptoServiceProvider(Consts.RsaKeySize);
                     _rsa.ImportParameters(sk);
                 }
                 return _rsa;
@@ -146,7 +146,7 @@ namespace Distropine
             if (!CommonCrypto.ContainsSK(sk))
                 throw new ArgumentException();
             this.sk = (MyRsaParameters)sk;
-            _rsa = new RSACryptoServiceProvider(1024);
+            _rsa = new RSACryptoServiceProvider(Consts.RsaKeySize);
             rsa.ImportParameters(sk);
         }
 

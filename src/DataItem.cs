@@ -34,7 +34,7 @@ namespace Distropine
 		{
 			// Nicknames are 2 to 32 characters. The check is case-insensitive and allows letters,
 			// digits, '_', '.', ' ' and '|'.
-			if (nickname == null || nickname.Length < 2 || nickname.Length > 32)
+			if (nickname == null || nickname.Length < 2 || nickname.Length > Consts.MaxNickLength)
 				return false;
 
 			nickname = nickname.ToLower();

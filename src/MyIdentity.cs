@@ -44,7 +44,7 @@ namespace Distropine
 				throw new ArgumentException("Nickname and certificate do not match.");
 
 			// The key size given here is overwritten by ImportParameters with the card's own key.
-			keys = new RSACryptoServiceProvider(1024);
+			keys = new RSACryptoServiceProvider(Consts.RsaKeySize);
 			keys.ImportParameters(idc.GetRsaKeys(pwd));
 			nickname = nicknameHuman.ToLower();
 			cert = idc.Cert;

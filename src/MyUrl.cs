@@ -101,7 +101,7 @@ namespace Distropine
 
 			var url = ToString();
 			// The limit applies to ToString, which includes the schema and query.
-			if (url.Length > 255)
+			if (url.Length > Consts.MaxUrlLength)
 				return Validity.Error("URL too long.");
 			if (domain != domain.ToLowerInvariant().Trim())
 				return Validity.Error("Domain must be lowercase.");

@@ -145,7 +145,7 @@ namespace Distropine
 			try
 			{
 				// Default port; both the UDP and HTTP base index come from this one value.
-				int port = 5721;
+				int port = Consts.default_port;
 				if(args != null && args.Length > 0)
 				{
 					string arg = args[0];

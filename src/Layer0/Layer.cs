@@ -98,7 +98,7 @@ namespace Distropine.Layer0
             udpClient = new UdpClient(new IPEndPoint(localIp, myContact.IpEnd.Port));
             // 128 KiB receive buffer, so bursts of datagrams queue in the kernel while one
             // callback is still being processed.
-            udpClient.Client.ReceiveBufferSize = 131072;
+            udpClient.Client.ReceiveBufferSize = Consts.ReceiveBufferSize;
             // Starts the receive loop. Each WhenPacketReceived call must issue the next
             // BeginReceive, or receiving stops for good.
             udpClient.BeginReceive(WhenPacketReceived, udpClient);
@@ -118,7 +118,7 @@ namespace Distropine.Layer0
             this.myContact = myContact;
 
             // Temporarily, AddressMode existence is equal to simple bool cfg value
-            addressMode = (Program.cfg.AddressMode == 0) ? AddressModeType.nat_noupnp : AddressModeType.nonat;
+            addressMode = (Program.cfg.AddressMode == Config.Loader.AddressModeType.nat) ? AddressModeType.nat_noupnp : AddressModeType.nonat;
 
             // Bootstrapping virtual name mapping deferred after Bootstrapping (virtual address of us is also not known) and after first use of layer 
             virtualListeningPort = myContact.IpEnd.Port; // at this moment same as real port on this machine

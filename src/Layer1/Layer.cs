@@ -180,7 +180,7 @@ namespace Distropine.Layer1
         {
             // Calls within 60 seconds of the previous bootstrap are ignored. Starting from
             // MinValue, the first call always passes.
-            if ((DateTime.UtcNow - last_bstrap).TotalSeconds >= 60)
+            if ((DateTime.UtcNow - last_bstrap).TotalSeconds >= Consts.BtwBstrapAttempts)
             {
                 //1. Start up layer0's listener.
                 if(last_bstrap == DateTime.MinValue)
@@ -216,12 +216,12 @@ namespace Distropine.Layer1
                 {
                     case Layer0.Layer.AddressModeType.nat_upnp:
                         contactsDouble = new Contact[] { 
-                            new Contact(new IPEndPoint(UPnP.ExternalIp, 5721), new DhtAddress(), new DhtAddress())
+                            new Contact(new IPEndPoint(UPnP.ExternalIp, Consts.default_port), new DhtAddress(), new DhtAddress())
                         };
                         break;
                     case Layer0.Layer.AddressModeType.nonat:
                         contactsDouble = new Contact[] { 
-                            new Contact(new IPEndPoint(IPAddress.Loopback, 5721), new DhtAddress(), new DhtAddress())
+                            new Contact(new IPEndPoint(IPAddress.Loopback, Consts.default_port), new DhtAddress(), new DhtAddress())
                         };
                         break;
                 }
@@ -283,7 +283,7 @@ namespace Distropine.Layer1
 
             // The walk stops below bucket 145 at most, so buckets 159 down to 145 are covered: 15
             // lookups.
-            if (bucketNr < 145)
+            if (bucketNr < Consts.BstrapShootingLowBucket)
                 return;
             if (emptyCurrBucket && emptyNextBucket)
                 return;

@@ -50,14 +50,14 @@ namespace Distropine.Layer1
         {
             // One accepted value is enough to stop; with none, another iteration is started over
             // the closer contacts.
-            if (valuedAnswers < 1)
+            if (valuedAnswers < Consts.AllItemsAssurance)
             {
-                log.Info("LookupValCtext: {0} value-answers received during iteration (needed {1}) => Iteration()", valuedAnswers, 1);
+                log.Info("LookupValCtext: {0} value-answers received during iteration (needed {1}) => Iteration()", valuedAnswers, Consts.AllItemsAssurance);
                 Iteration();
             }
             else
             {
-                log.Info("LookupValCtext: {0} value-answers receive dduring iteration (needed {1}) => OnFinished()", valuedAnswers, 1);
+                log.Info("LookupValCtext: {0} value-answers receive dduring iteration (needed {1}) => OnFinished()", valuedAnswers, Consts.AllItemsAssurance);
                 CallFinished();
             }
         }
@@ -126,7 +126,7 @@ namespace Distropine.Layer1
 
                         log.Info("LookupValItCtext/FindProcValue: reactionOK={0} returned from OnDataItem() => ShortlistItem.state<-AnsweredValue, actualAnswer<-{1}, valuedAnswers<-{2}. return Close",
                             reactionOK, lc.actualAnswer, lc.valuedAnswers);
-                        if (lc.valuedAnswers >= 1)
+                        if (lc.valuedAnswers >= Consts.AllItemsAssurance)
                         {
                             // Bumping the iteration number makes every answer still in flight from
                             // this iteration get discarded.

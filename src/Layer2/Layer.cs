@@ -196,8 +196,8 @@ namespace Distropine.Layer2 {
 		/// <returns></returns>
 		private MyContact GetMyContact(int suggestedPort) {
 			using (var container = DatabaseAccess.PrepareDb(instanceName)) {
-				// A non-positive port falls back to 5721.
-				suggestedPort = (suggestedPort > 0) ? suggestedPort : 5721;
+				// A non-positive port falls back to the default port.
+				suggestedPort = (suggestedPort > 0) ? suggestedPort : Consts.default_port;
 
 				MyContact mn = container.Query<MyContact>().FirstOrDefault();
 				if (mn != null) {
