@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 
-using Nlogger = NLog.LogManager;  // short name;
 
 
 
@@ -148,7 +147,7 @@ namespace Distropine
         {
             // Whether this is a CA is decided only by the subject key; the signature is not
             // checked here.
-            return CommonCrypto.IsCAKey((RSAParameters)this.SubjectPk);
+            return CommonCrypto.IsCAKey(this.SubjectPk);
         }
 
         public bool IsSelfSigned()

@@ -31,7 +31,6 @@ public static class CommonCrypto {
 		if (o == null)
 			throw new ArgumentNullException();
 
-		byte[] serialized = null;
 		var serializer = new DataContractSerializer( typeof (T));
 
 		using (var stream = new MemoryStream()) {
@@ -41,8 +40,7 @@ public static class CommonCrypto {
 				writer.Flush();
 		
 				stream.Position = 0;
-				serialized = stream.ToArray();
-				return serialized;
+				return stream.ToArray();
 			}
 		}
 	}
@@ -61,8 +59,7 @@ public static class CommonCrypto {
 		var serializer = new DataContractSerializer(typeof (T));
 
 		using (XmlDictionaryReader reader = XmlDictionaryReader.CreateBinaryReader(serialData, XmlDictionaryReaderQuotas.Max)) {
-			object deserial = serializer.ReadObject(reader);
-			return (T) deserial;
+			return (T) serializer.ReadObject(reader);
 		}
 	}
 
@@ -74,8 +71,7 @@ public static class CommonCrypto {
 		var serializer = new DataContractSerializer(typeof (T));
 
 		using (XmlDictionaryReader reader = XmlDictionaryReader.CreateBinaryReader(serialData, XmlDictionaryReaderQuotas.Max)) {
-			object deserial = serializer.ReadObject(reader);
-			return (T) deserial;
+			return (T) serializer.ReadObject(reader);
 		}
 	}
 
@@ -141,7 +137,7 @@ public static class CommonCrypto {
 			throw new ArgumentNullException();
 
 		caProvider = new RSACryptoServiceProvider(Consts.RsaKeySize);
-		caProvider.ImportParameters((RSAParameters) pk);
+		caProvider.ImportParameters(pk);
 		caKey		= caProvider.ExportParameters(false);
 		networkId	= DhtAddress.Create(pk);
 	}
@@ -240,11 +236,9 @@ public static class CommonCrypto {
 		var ret = DhtAddress.zero;
 
 		bool found = false;
-		int i = 0;
 		while (!found) {
 			ret = DhtAddress.GetRandom();
 			found = CheckPuzzle(DhtAddress, ret);
-			i++;
 		}
 
 		return ret;
@@ -257,8 +251,7 @@ public static class CommonCrypto {
 
 		var hashed = hasher.ComputeHash(xored.ToBytes());
 		DhtAddress contHashed = DhtAddress.Create(hashed);
-		bool x = (contHashed & validationMaskForPuzzle) == DhtAddress.zero;
-		return x;
+		return (contHashed & validationMaskForPuzzle) == DhtAddress.zero;
 	}
 }
 

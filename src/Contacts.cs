@@ -81,10 +81,7 @@ namespace Distropine
             {
                 // Create new arrived contact from partner address ip with port of arrived contact.
                 // Copy NodeID and crypto puzzle as well.
-                DhtAddress arrivedNodeId = arrived.NodeId;
-                DhtAddress arrivedCrpytoPuzzle = arrived.CryptoPuzzle;
-                IPEndPoint arrivedEndPoint = new IPEndPoint(partner.IpEnd.Address, arrived.IpEnd.Port);
-                return new Contact(arrivedEndPoint, arrivedNodeId, arrivedCrpytoPuzzle);
+                return new Contact(new IPEndPoint(partner.IpEnd.Address, arrived.IpEnd.Port), arrived.NodeId, arrived.CryptoPuzzle);
             }
             return arrived;
         }

@@ -41,9 +41,7 @@ namespace Distropine
 			for (int i = 0; i < nickname.Length; ++i)
 			{
 				char ch = nickname[i];
-				if ((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || "_. |".IndexOf(ch) >= 0)
-					;
-				else
+				if (!((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || "_. |".IndexOf(ch) >= 0))
 					return false;
 			}
 

@@ -56,7 +56,7 @@ namespace Distropine
                 {
                     if (i != 0)
                     {
-                        throw new System.ArgumentOutOfRangeException(); ;
+                        throw new System.ArgumentOutOfRangeException();
                     }
 
                     return this;

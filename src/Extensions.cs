@@ -14,8 +14,7 @@ namespace Distropine
 			// Example: {1,2} gives "{[1][2]}"; an empty sequence gives "{}".
 			StringBuilder sb = lst.Aggregate(new StringBuilder("{"), delegate(StringBuilder acc, T item){ return acc.AppendFormat("[{0}]", item); });
 			sb.Append("}");
-			string r = sb.ToString();
-			return r;
+			return sb.ToString();
 		}
 	}
 }

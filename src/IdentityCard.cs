@@ -141,9 +141,9 @@ namespace Distropine
             }
             // Even if decryption succeeds, the key must match the certificate's subject key, which
             // catches a card whose blob and certificate do not belong together.
-            var eqRsaPk = MyRsaParameters.HasEqualPks((RSAParameters)rsaParams, (RSAParameters)Cert.SubjectPk);
+            var eqRsaPk = MyRsaParameters.HasEqualPks(rsaParams, Cert.SubjectPk);
             if (!eqRsaPk) throw new IdentityCardException("RSA PK decrypted from IdentityCard differs from RSA PK in the inner certificate.");
-            return (RSAParameters)rsaParams;
+            return rsaParams;
         }
 
         #endregion // Public

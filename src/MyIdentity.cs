@@ -57,16 +57,14 @@ namespace Distropine
 		public byte[] SignObject<T>(T typedObject)
 		{
 			if (typedObject == null) throw new ArgumentNullException();
-			byte[] hash = CommonCrypto.HashSerialized<T>(typedObject);
-			byte[] signedHash = keys.SignHash(hash, CommonCrypto.HashOID);
-			return signedHash;
+			byte[] hash = CommonCrypto.HashSerialized(typedObject);
+			return keys.SignHash(hash, CommonCrypto.HashOID);
 		}
 
 		public byte[] SignHash(byte[] hash)
 		{
 			if (hash == null) throw new ArgumentNullException();
-			byte[] signedHash = keys.SignHash(hash, CommonCrypto.HashOID);
-			return signedHash;
+			return keys.SignHash(hash, CommonCrypto.HashOID);
 		}
 
 		/// <summary>
@@ -87,7 +85,7 @@ namespace Distropine
 						encrypted.Write(aes.IV, 0, aes.IV.Length);
 						CryptoStream encrWriter = new CryptoStream(encrypted, aes.CreateEncryptor(), CryptoStreamMode.Write);
 						MyRsaParameters rsaKeys = (MyRsaParameters)keys.ExportParameters(true);
-						byte[] serializedSK = CommonCrypto.Serialize<MyRsaParameters>(rsaKeys);
+						byte[] serializedSK = CommonCrypto.Serialize(rsaKeys);
 
 						encrWriter.Write(serializedSK, 0, serializedSK.Length);
 						// FlushFinalBlock writes the last padded block; without it the ciphertext
@@ -95,9 +93,7 @@ namespace Distropine
 						encrWriter.FlushFinalBlock();
 						encrWriter.Close();
 
-						byte[] encryptedSK = encrypted.ToArray();
-
-						return new Tuple<byte[], byte[]>(encryptedSK, salt);
+						return new Tuple<byte[], byte[]>(encrypted.ToArray(), salt);
 					}
 				}
 			}
@@ -126,8 +122,7 @@ namespace Distropine
 			Func<byte[], byte[]> signer = hash => keys.SignHash(hash, CommonCrypto.HashOID);
 			
 			Certificate cert = new Certificate(DataItem.HashNickname(nickname), new RsaPkHolder(rsaParams), signer, validity, durability);
-			MyIdentity ident = new MyIdentity(nickname, pwd, cert, keys);
-			return ident;
+			return new MyIdentity(nickname, pwd, cert, keys);
 		}
 
 		/// <summary>

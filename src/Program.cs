@@ -253,7 +253,7 @@ namespace Distropine
 					// ShowWindow with 1 shows the console and 0 hides it; the stored flag changes
 					// only if a console window exists.
 					NativeMethods.ShowWindow(consoleHandle, value ? 1 : 0);
-					if (consoleVisible != value) consoleVisible = !consoleVisible;
+					consoleVisible = value;
 				}
 			}
 		}

@@ -134,12 +134,11 @@ namespace Distropine.Config
                 bool consoleAvailable = chosenFm is IntranetFm;
                 // An empty key, with no modulus or exponent, stands for no authority key; Loader
                 // then leaves its CA key unset.
-                RSAParameters capk;
-                capk = new RSAParameters();
+                RSAParameters capk = new RSAParameters();
 
                 // Kademlia_K of 7 passes the loader's minimum of 2; one bootstrap entry pointing
                 // at localhost keeps the list non-empty.
-                ConfigRoot res = new ConfigRoot()
+                return new ConfigRoot()
                 {
                     FmHolder = new ConfigRoot.FunctionalModeHolder()
                     {
@@ -154,8 +153,6 @@ namespace Distropine.Config
                         ConfigRoot.BootstrapNode.Default
                     }
                 };
-
-                return res;
             }
         }
     }

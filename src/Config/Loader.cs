@@ -60,9 +60,7 @@ namespace Distropine.Config
         public Loader()
         {
             log = new MyLogger(3, null, typeof(Loader).FullName);
-            serial = new XmlSerializer(typeof(ConfigRoot))
-            {
-            };
+            serial = new XmlSerializer(typeof(ConfigRoot));
 
             // The constructor throws when the file cannot be read or the values fail validation.
             Reload();
@@ -121,16 +119,13 @@ namespace Distropine.Config
             {
                 /// Firstly we serialize into memory, in order fo IO errors to not occur.
                 /// In that case, the physical-stored config. file will be kept as it was.
-                Exception ex;
-
                 try
                 {
                     serial.Serialize(ms, config);
                 }
                 catch (Exception e)
                 {
-                    ex = e;
-                    throw new Exception("Error when deserializing current configuration.", ex);
+                    throw new Exception("Error when deserializing current configuration.", e);
                 }
 
                 try
@@ -146,8 +141,7 @@ namespace Distropine.Config
                 }
                 catch (Exception e)
                 {
-                    ex = e;
-                    throw new Exception("Error when deserializing current configuration and storing it into config file.", ex);
+                    throw new Exception("Error when deserializing current configuration and storing it into config file.", e);
                 }
                 finally
                 {
@@ -192,14 +186,13 @@ namespace Distropine.Config
                 }
 
                 log.Info("Bstrap contacts = {0}", config.BootstrapNodes.ToListString());
-                var bga = config.BootstrapNodes;
-                if (bga == null || bga.Length == 0)
+                if (config.BootstrapNodes == null || config.BootstrapNodes.Length == 0)
                 {
                     BstrapContacts = new Contact[0];
                 }
                 else
                 {
-                    var dnsAddresses = config.BootstrapNodes.Select((ConfigRoot.BootstrapNode bn) => { return bn.address; }).ToArray();
+                    var dnsAddresses = config.BootstrapNodes.Select(bn => bn.address).ToArray();
                     // Names that fail DNS resolution are logged through the callback.
                     BstrapContacts = Utility.DnsToContacts(dnsAddresses, (string dns, Exception e) => log.WarningException("Error when serving list of bootstrap nodes. Could not translate DNS address [{0}].", e, dns));
                 }
@@ -234,7 +227,7 @@ namespace Distropine.Config
             /// This promotes keeping up-to-date PK in file, without exception handling
             /// etc. PK should not be changed very often, depending on situation.
 
-            config.CaPk = (RSAParameters)pkholder;
+            config.CaPk = pkholder;
             Rewrite();
         }
     }

@@ -136,8 +136,7 @@ namespace Distropine.Layer1 {
 				}
 			}
 
-			IEnumerable<Contact> res = sortedContacts;
-			return res;
+			return sortedContacts;
 		}
 
 		/// <summary>
@@ -160,8 +159,7 @@ namespace Distropine.Layer1 {
 			DhtAddress[] nearNodes = GetNearIds(centralKey, diameterSize).Select(c => c.NodeId).Except(except).Where(nearNode => nearNode != nodeId).ToArray();
 
 			// if there are < k nodes, then we're accepting everything, otherwise we accept only what fits into the k
-			bool res = nearNodes.Length < diameterSize || nearNodes.Any(nearNode => centralKey.CompareDists(nearNode, nodeId) == 1);
-			return res;
+			return nearNodes.Length < diameterSize || nearNodes.Any(nearNode => centralKey.CompareDists(nearNode, nodeId) == 1);
 		}
 
 		/// <summary>
@@ -184,8 +182,7 @@ namespace Distropine.Layer1 {
 			b.Locker.EnterReadLock();
 			try {
 				// check if we are the closest (we only have to check this bucket)
-				bool res = b.AsEnumerable().Select(c => c.NodeId).Except(except).All(fromBucket => centralId.CompareDists(fromBucket, closestCandidate) == 1);
-				return res;
+				return b.AsEnumerable().Select(c => c.NodeId).Except(except).All(fromBucket => centralId.CompareDists(fromBucket, closestCandidate) == 1);
 			} finally {
 				b.Locker.ExitReadLock();
 			}
@@ -205,9 +202,7 @@ namespace Distropine.Layer1 {
 			List<Contact> res = new List<Contact>(alpha);
 
 			// we have the same 'number' for all the XOR distances. we have it from bucket 0. rotating buckets we also rotate XORs dists obtained.
-			int num;
-
-			num = DhtAddress.GetDist(layer1.myContact.NodeId, findId);
+			int num = DhtAddress.GetDist(layer1.myContact.NodeId, findId);
 
 			// we've put findId here before
 			{

@@ -36,11 +36,10 @@ namespace Distropine.Layer1
       /// </summary>
       private void WhenNewSession(SessionId sessionId, Packet receivedPacket)
       {
-        RequestPacket rrP; //very abstract request packet
-        rrP = receivedPacket as RequestPacket;
-        if (rrP != null) //jeżeli przeszło
+        RequestPacket requestPacket = receivedPacket as RequestPacket;
+        if (requestPacket != null) //jeżeli przeszło
         {
-          rrP.Respond(this, sessionId);
+          requestPacket.Respond(this, sessionId);
           return;
         }
         else
@@ -206,35 +205,32 @@ namespace Distropine.Layer1
         {
             log.Info("PingBstrapCandidates: Starting...");
             //1. Try a bunch of contacts given by the user bootstrap file (bstrap.xml):
-            var Cfg = Program.cfg;
             // Contacts from the configuration come first; the fallbacks below are used only when
             // it lists none.
-            var contactsDouble = Cfg.BstrapContacts;
+            var contacts = Program.cfg.BstrapContacts;
             //2. If the user has not provided any - try predefined ones (own external address or loopback)
-            if (contactsDouble.Length == 0)
+            if (contacts.Length == 0)
                 switch (layer0.AddressMode)
                 {
                     case Layer0.Layer.AddressModeType.nat_upnp:
-                        contactsDouble = new Contact[] { 
+                        contacts = new Contact[] { 
                             new Contact(new IPEndPoint(UPnP.ExternalIp, Consts.default_port), new DhtAddress(), new DhtAddress())
                         };
                         break;
                     case Layer0.Layer.AddressModeType.nonat:
-                        contactsDouble = new Contact[] { 
+                        contacts = new Contact[] { 
                             new Contact(new IPEndPoint(IPAddress.Loopback, Consts.default_port), new DhtAddress(), new DhtAddress())
                         };
                         break;
                 }
             //3. If we don't have anything - return.
-            if (contactsDouble.Length == 0)
+            if (contacts.Length == 0)
                 return;
             //4. Send PINGs to them
             List<EventWaitHandle> waitHandles = new List<EventWaitHandle>();
-            foreach (var c in contactsDouble)
+            foreach (var c in contacts)
             {
-                // A fresh local per iteration gives each lambda its own contact.
-                var currentContact = c;
-                PING_context pinger = new PING_context(this, currentContact);
+                PING_context pinger = new PING_context(this, c);
                 //4.1. User code block executed when a contact has finally responded:
                 var mre = new AutoResetEvent(false);
                 waitHandles.Add(mre);

@@ -72,8 +72,7 @@ namespace Distropine.Layer1
         {
             lock (this)
             {
-                DhtAddress rcv = env.Content.Key;
-                if (rcv != findId) { log.Warning("Received DataItem [{0}] has unexpected key.", env); return false; }
+                if (env.Content.Key != findId) { log.Warning("Received DataItem [{0}] has unexpected key.", env); return false; }
 
                 if (OnDataItem != null)
                     try { return OnDataItem(env, contact); }

@@ -65,8 +65,7 @@ namespace Distropine.Layer1
         {
             // A missing body after deserialization reports MissingData instead of throwing.
             if (this.value == null) return Validity.MissingData();
-            var val = this.value.TestValidity();
-            return val;
+            return this.value.TestValidity();
         }
 
         public override string ToString()
@@ -97,8 +96,7 @@ namespace Distropine.Layer1
         public override Validity TestValidity()
         {
             if (this.value == null) return Validity.MissingData();
-            var val = this.value.TestValidity();
-            return val;
+            return this.value.TestValidity();
         }
 
         public override string ToString()
@@ -187,8 +185,7 @@ namespace Distropine.Layer1
         public override Validity TestValidity()
         {
             if (upperData == null) return Validity.MissingData();
-            var val = upperData.TestValidity();
-            return val;
+            return upperData.TestValidity();
         }
 
         public override string ToString()

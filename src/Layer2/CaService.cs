@@ -49,8 +49,7 @@ namespace Distropine.Layer2
             // request. Otherwise it must be self-signed to start a new registration.
             if (selfsigned_ok.IsValid)
             {
-                var res = RefreshCertificate(identity, certreq);
-                return res;
+                return RefreshCertificate(identity, certreq);
             }
             else
             {
@@ -65,8 +64,7 @@ namespace Distropine.Layer2
                     // Blocks the caller until the registration context reports, with no timeout.
                     are.WaitOne();
 
-                    var res = crc.Result;
-                    return res;
+                    return crc.Result;
                 }
                 else
                 {

@@ -238,8 +238,7 @@ namespace Distropine.Layer2
         private void DeleteIfNotInRange(Contact[] nearNodes, DhtAddress key)
         {
             DhtAddress myDhtAddress = this.layer1.myContact.NodeId;
-            DhtAddress obkey = key;
-            if (!DhtAddress.IsNodeInRange(myDhtAddress, obkey,
+            if (!DhtAddress.IsNodeInRange(myDhtAddress, key,
                 from c in nearNodes
                 select c.NodeId, 0))
             {
@@ -530,8 +529,7 @@ namespace Distropine.Layer2
             this.dblock.EnterReadLock();
             try
             {
-                var selres = this.SelectByKey<T>(key, innerkey).Select(lhtenv => (lhtenv.Content)).Where(signenv => signenv.Content.Key == key).ToArray();
-                return selres;
+                return this.SelectByKey<T>(key, innerkey).Select(lhtenv => lhtenv.Content).Where(signenv => signenv.Content.Key == key).ToArray();
             }
             finally { this.dblock.ExitReadLock(); }
         }
@@ -547,13 +545,12 @@ namespace Distropine.Layer2
             {
                 // Returns at most maxCount items published strictly before the threshold, newest
                 // first. A maxCount of 0 or less yields an empty array.
-                var selres = this.SelectByKey<T>(key, innerkey)
+                return this.SelectByKey<T>(key, innerkey)
                     .Where(lhtenv => lhtenv.PublishDate < dateMaxTreshold)
                     .OrderByDescending(lhtenv => lhtenv.PublishDate)
                     .Take(maxCount)
                     .Select(lhtenv => lhtenv.Content)
                     .ToArray();
-                return selres;
             }
             finally { this.dblock.ExitReadLock(); }
 
@@ -564,8 +561,7 @@ namespace Distropine.Layer2
         /// </summary>
         private DhtAddress[] Keys()
         {
-            DhtAddress[] keys = this.db.Query<DataItem>().Select(di => di.Key).Distinct().ToArray();
-            return keys;
+            return this.db.Query<DataItem>().Select(di => di.Key).Distinct().ToArray();
         }
 
     }

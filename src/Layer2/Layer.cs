@@ -246,8 +246,7 @@ namespace Distropine.Layer2 {
 		private MsgResponsePacket WhenMsgRequest(MsgRequestPacket rp, Contact sender) {
 			if (rp == null)
 				throw new ArgumentNullException();
-			MsgResponsePacket ret = rp.Respond(this, sender);
-			return ret;
+			return rp.Respond(this, sender);
 		}
 
 		/// <summary>

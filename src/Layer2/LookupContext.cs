@@ -69,8 +69,7 @@ namespace Distropine.Layer2
                 }
                 // The snapshot is sorted outside the lock, oldest publish date first.
                 retDi.Sort((c1, c2) => DateTime.Compare(c1.Content.PublishDate, c2.Content.PublishDate));
-                var ret = retDi.ToArray();
-                return ret;
+                return retDi.ToArray();
             }
         }
 
@@ -96,13 +95,12 @@ namespace Distropine.Layer2
         public void Start()
         {
             log.Info("Starting. Looking-up in LHT...");
-            IDataItemEnvelope<DataItem>[] responce;
-                // Local answers are fed through Response with our own contact, so they get the
-                // same key check and version rules as remote ones.
-                responce = packet.Respond(layer2);
-            if (responce != null)
+            // Local answers are fed through Response with our own contact, so they get the
+            // same key check and version rules as remote ones.
+            IDataItemEnvelope<DataItem>[] response = packet.Respond(layer2);
+            if (response != null)
             {
-                foreach (var env in responce)
+                foreach (var env in response)
                 {
                     Response(env, layer2.myContact);
                 }

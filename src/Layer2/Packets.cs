@@ -181,9 +181,7 @@ namespace Distropine.Layer2
 			}
 			else {
 				log.Info("Returning {0} dataitems: {1}.", resultList.Length, resultList.ToListString());
-				// An array cast between generic interface element types; it relies on runtime
-				// array covariance and is not a copy.
-				return (IDataItemEnvelope<DataItem>[])resultList;
+				return resultList;
 			}
 		}//end Respond
 		public override string ToString()

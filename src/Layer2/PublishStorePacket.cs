@@ -117,8 +117,7 @@ namespace Distropine.Layer2
         #region TestValidity
         public override Validity TestValidity()
         {
-            var superVal = base.TestValidity();
-            return superVal;
+            return base.TestValidity();
         }
         #endregion
 

@@ -154,9 +154,8 @@ namespace Distropine.Layer2
         {
             // A fresh random identity is made for the nickname and password; the CA then replaces
             // its self-signed cert.
-            MyIdentity oldIdentity = MyIdentity.CreateRandom(nicknameHuman, pwd);
-            RegisterContext identityMan = new RegisterContext(layer2, Mode.Registration, oldIdentity);
-            return identityMan;
+            MyIdentity suggestedIdentity = MyIdentity.CreateRandom(nicknameHuman, pwd);
+            return new RegisterContext(layer2, Mode.Registration, suggestedIdentity);
         }
 
         /// <summary>
@@ -165,8 +164,7 @@ namespace Distropine.Layer2
         /// </summary>        
         public static RegisterContext CreateCertRefresh(Layer layer2, MyIdentity oldIdentity)
         {
-            RegisterContext identityMan = new RegisterContext(layer2, Mode.CertRefresh, oldIdentity);
-            return identityMan;
+            return new RegisterContext(layer2, Mode.CertRefresh, oldIdentity);
         }
 
         public RegisterContext(Layer layer2, Mode mode, MyIdentity suggestedIdentity)

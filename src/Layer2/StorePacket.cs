@@ -21,8 +21,7 @@ namespace Distropine.Layer2
         public virtual Validity TestValidity()
         {
             if (Value == null) return Validity.MissingData();
-            var val = Value.TestValidity();
-            return val;
+            return Value.TestValidity();
         }
 
         public abstract void Respond(Layer layer, Contact sender);

@@ -196,8 +196,7 @@ namespace Distropine.Layer3
                 // reply.
                 int contentlength = Encoding.UTF8.GetByteCount(respstr);
 
-                string resp2 = string.Format(htmlOKxmlHeader, contentlength) + respstr;
-                return resp2;
+                return string.Format(htmlOKxmlHeader, contentlength) + respstr;
             }
             catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException re)
             {

@@ -216,17 +216,9 @@ namespace Distropine.Layer3
                 // requests never answered are dropped before polled ones. With 7 entries,
                 // halfCount is 3 and 4 remain.
                 String[] keys = lookupRequests
-                    .OrderBy<KeyValuePair<string,LookupPendingRequest>, DateTime>(
-                        (KeyValuePair<string,LookupPendingRequest> pair) =>
-                        {
-                            return pair.Value.LastPooled;
-                        })
+                    .OrderBy(pair => pair.Value.LastPooled)
                     .Take(halfCount)
-                    .Select<KeyValuePair<string,LookupPendingRequest>,string>(
-                        (KeyValuePair<string,LookupPendingRequest> pair) =>
-                        {
-                            return pair.Key;
-                        })
+                    .Select(pair => pair.Key)
                     .ToArray();
 
                 // Keys are copied to an array first because removing from the dictionary while

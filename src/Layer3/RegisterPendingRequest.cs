@@ -37,8 +37,8 @@ namespace Distropine.Layer3
 
             try
             {
-                nickname = (string)JScript.GlobalObject.unescape(nickname);
-                password = (string)JScript.GlobalObject.unescape(password);
+                nickname = JScript.GlobalObject.unescape(nickname);
+                password = JScript.GlobalObject.unescape(password);
             }
             catch (Exception ex) { throw new BadXmlRequestException("Cannot unescape.", ex); }
 
