@@ -28,17 +28,17 @@ namespace Distropine.Layer3
                 "([^\\r]+\\r\\n)*"+
                 "Content-Length: (?<contentlength>[0-9]+)\\r\\n");
 
-        static string htmlOKxmlHeader = "HTTP/1.1 200 OK\r\n"+
+        static string httpOkJsonHeader = "HTTP/1.1 200 OK\r\n"+
             "Content-Language: en\r\n"+
             "Content-Type: application/json; charset=utf-8\r\n"+
             "Content-Length: {0}\r\n" +
             "\r\n";
-        static string htmlBadRequestHeader =
+        static string httpBadRequestHeader =
             "HTTP/1.1 400 Bad Request\r\n"+
             "Connection: Close\r\n" +
             "\r\n";
 
-         static string htmlServerErrorHeader =
+         static string httpServerErrorHeader =
             "HTTP/1.1 500 Internal Server Error\r\n" +
             "Connection: Close\r\n" +
             "\r\n";
@@ -185,7 +185,7 @@ namespace Distropine.Layer3
                 log.WarningException("{0}/ResolveRequest: Returning BadRequestHeader. Error in parsing of request [{1}].",
                     e, serverTaskId, reqstr.Replace("\r\n"," "));
                 close_immediately = true;
-                return htmlBadRequestHeader;
+                return httpBadRequestHeader;
             }
             try
             {
@@ -196,7 +196,7 @@ namespace Distropine.Layer3
                 // reply.
                 int contentlength = Encoding.UTF8.GetByteCount(respstr);
 
-                return string.Format(htmlOKxmlHeader, contentlength) + respstr;
+                return string.Format(httpOkJsonHeader, contentlength) + respstr;
             }
             catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException re)
             {
@@ -204,21 +204,21 @@ namespace Distropine.Layer3
                 log.WarningException("{0}/ResolveRequest: Handler of OnRequest thrown RuntimeBinderException. " +
                     "XML reuest not in expected format. Returning BadRequestError.",
                     re, serverTaskId);
-                return htmlBadRequestHeader;
+                return httpBadRequestHeader;
             }
             catch (BadXmlRequestException bxre)
             {
                 close_immediately = true;
                 log.WarningException("{0}/ResolveRequest: Handler of OnRequest thrown BadXmlRequestException. Returning BadRequestError.",
                     bxre, serverTaskId);
-                return htmlBadRequestHeader;
+                return httpBadRequestHeader;
             }
             catch (Exception e)
             {
                 close_immediately = true;
                 log.WarningException("ResolveRequest({0}): Handler of OnRequest thrown an exception. Returning ServerError.",
                     e, serverTaskId);
-                return htmlServerErrorHeader;
+                return httpServerErrorHeader;
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CSharp;
-using Jscu = Microsoft.JScript;
+using JScript = Microsoft.JScript;
 
 namespace Distropine.Layer3
 {
@@ -119,11 +119,11 @@ namespace Distropine.Layer3
 
         private JsonResponse ServeRegisterReq(dynamic regXmlReq)
         {
-            RegisterPendingRequest pReqToPool = null;
+            RegisterPendingRequest pReqToPoll = null;
 
             lock (loginRegLocker)
             {
-                // Check if this request already exists. If so, just pool it.
+                // Check if this request already exists. If so, just poll it.
                 if (regXmlReq.Child == null)
                 {
                     if (registerRequest == null)
@@ -138,19 +138,19 @@ namespace Distropine.Layer3
                             "Cannot serve new registration request, because there is another registration request still in progress.");
                 }
 
-                pReqToPool = registerRequest;
+                pReqToPoll = registerRequest;
             }
 
-            return pReqToPool.DoPooling();
+            return pReqToPoll.DoPolling();
         }
 
         private JsonResponse ServeLoginReq(dynamic loginXmlReq)
         {
-            LoginPendingRequest pReqToPool = null;
+            LoginPendingRequest pReqToPoll = null;
 
             lock (loginRegLocker)
             {
-                // Check if this request already exists. If so, just pool it.
+                // Check if this request already exists. If so, just poll it.
                 if (loginXmlReq.Child == null)
                 {
                     if (loginRequest == null)
@@ -165,10 +165,10 @@ namespace Distropine.Layer3
                              "Cannot serve new login request, because there is another login request still in progress.");
                 }
 
-                pReqToPool = loginRequest;
+                pReqToPoll = loginRequest;
             }
 
-            return pReqToPool.DoPooling();
+            return pReqToPoll.DoPolling();
         }
 
         private JsonResponse ServeLookupReq(dynamic lookupXmlReq)
@@ -177,14 +177,14 @@ namespace Distropine.Layer3
 
             try
             {
-                unescapedStr = Jscu.GlobalObject.unescape(unescapedStr);
+                unescapedStr = JScript.GlobalObject.unescape(unescapedStr);
             }
             catch (Exception ex)
             {
                 throw new BadXmlRequestException("Invalid data from client. Cannot unescape.", ex);
             }
 
-            LookupPendingRequest pReqToPool;
+            LookupPendingRequest pReqToPoll;
 
             lock (lookupRequests)
             {
@@ -192,10 +192,10 @@ namespace Distropine.Layer3
                 {
                     MyUrl url = new MyUrl(unescapedStr);
                     string key = url.AsThread.ToString();
-                    if (!lookupRequests.TryGetValue(key, out pReqToPool))
+                    if (!lookupRequests.TryGetValue(key, out pReqToPoll))
                     {
-                        pReqToPool = new LookupPendingRequest(this, url);
-                        lookupRequests.Add(key, pReqToPool);
+                        pReqToPoll = new LookupPendingRequest(this, url);
+                        lookupRequests.Add(key, pReqToPoll);
 
                         if (lookupRequests.Count > Consts.LkpPendingReqsLimit)
                             LookupPendingRequest.CleanupLkpPendingReqs(lookupRequests);
@@ -207,7 +207,7 @@ namespace Distropine.Layer3
                 }
             }
 
-            return pReqToPool.Start(lookupXmlReq.Child);
+            return pReqToPoll.Start(lookupXmlReq.Child);
         }
 
         private JsonResponse ServeLogoutReq()
@@ -223,8 +223,8 @@ namespace Distropine.Layer3
             string unescapedUrl = storeXmlReq.url;
             try
             {
-                unescapedContent = Jscu.GlobalObject.unescape(unescapedContent);
-                unescapedUrl = Jscu.GlobalObject.unescape(unescapedUrl);
+                unescapedContent = JScript.GlobalObject.unescape(unescapedContent);
+                unescapedUrl = JScript.GlobalObject.unescape(unescapedUrl);
             }
             catch (Exception ex)
             {
@@ -257,16 +257,16 @@ namespace Distropine.Layer3
 
         private JsonResponse SendStateReq(dynamic sendStateXmlReq)
         {
-            string unescapedClientId = sendStateXmlReq.clientid;
-            string unescapedSavState = sendStateXmlReq.InnerValue;
+            string escapedClientId = sendStateXmlReq.clientid;
+            string escapedState = sendStateXmlReq.InnerValue;
             
             string clientId;
             string clientState;
 
             try
             {
-                clientId = Jscu.GlobalObject.unescape(unescapedClientId);
-                clientState = Jscu.GlobalObject.unescape(unescapedSavState);
+                clientId = JScript.GlobalObject.unescape(escapedClientId);
+                clientState = JScript.GlobalObject.unescape(escapedState);
             }
             catch (Exception ex)
             {
@@ -283,13 +283,13 @@ namespace Distropine.Layer3
 
         private JsonResponse RtrvStateReq(dynamic rtrvStateXmlReq)
         {
-            string unescapedClientId = rtrvStateXmlReq.clientid;
+            string escapedClientId = rtrvStateXmlReq.clientid;
 
             string clientId;
 
             try
             {
-                clientId = Jscu.GlobalObject.unescape(unescapedClientId);
+                clientId = JScript.GlobalObject.unescape(escapedClientId);
             }
             catch (Exception ex)
             {

@@ -78,7 +78,7 @@ namespace Distropine.Layer3
             }
         }
 
-        public JsonResponse DoPooling()
+        public JsonResponse DoPolling()
         {
             lock (locker)
             {

@@ -9,7 +9,7 @@ using Microsoft.JScript;
 namespace Distropine.Layer3
 {
     /// <summary>
-    /// Represents a lookup request from the GUI that is in the process of pooling.
+    /// Represents a lookup request from the GUI that is in the process of polling.
     /// MUST be thread-safe.
     /// 
     /// Lifetime:
@@ -45,12 +45,12 @@ namespace Distropine.Layer3
         /// Initialized to DateTime.MinValue.
         /// Protected by "locker".
         /// </summary>
-        private DateTime lastPooled;
-        public DateTime LastPooled
+        private DateTime lastPolled;
+        public DateTime LastPolled
         {
             // Read without taking locker; the cleanup sort calls this while holding only the
             // dictionary lock.
-            get { return this.lastPooled; }
+            get { return this.lastPolled; }
         }
 
         #endregion
@@ -66,7 +66,7 @@ namespace Distropine.Layer3
             this.url = url;
 
             this.locker = new Object();
-            this.lastPooled = DateTime.MinValue;
+            this.lastPolled = DateTime.MinValue;
         }
 
         #endregion
@@ -100,10 +100,10 @@ namespace Distropine.Layer3
                 }
 
                 // Stamped on every answer, including plain polls with no child element, so
-                // eviction by LastPooled follows how recently the GUI asked, not when the lookup
+                // eviction by LastPolled follows how recently the GUI asked, not when the lookup
                 // began.
-                this.lastPooled = DateTime.UtcNow;
-                return WhenPooling();
+                this.lastPolled = DateTime.UtcNow;
+                return WhenPolling();
             }
         }
 
@@ -145,27 +145,27 @@ namespace Distropine.Layer3
         /// <summary>
         /// Common actions to be done when the lookup request is pending.
         /// </summary>   
-        private JsonResponse WhenPooling()
+        private JsonResponse WhenPolling()
         {
             CommentsCacheValue cval = this.layer.cmtCache[this.url];
             
             Tuple<JsonComment[], Boolean> returned = cval.Select();
             JsonComment[] jsonComments = returned.Item1;
-            Boolean foundAnything = returned.Item2;             // to trigger GUI highlight only if we had found something new
+            Boolean commentsTerminated = returned.Item2;
 
-            JsonDirectoryRef rootwJsonDir = new JsonDirectoryRef(this.url.AsDomain);
+            JsonDirectoryRef rootJsonDir = new JsonDirectoryRef(this.url.AsDomain);
                         
             DirRefsCacheValue drefsCVal = this.layer.dirrefsCache[this.url];
             // Marking the root as requested on every poll keeps its subtree in the tree sent back
             // to the GUI.
             drefsCVal.IsGuiRequested = true;
-            rootwJsonDir.children = this.layer.dirrefsCache.GetTree(drefsCVal);
+            rootJsonDir.children = this.layer.dirrefsCache.GetTree(drefsCVal);
             // The tree only holds children, so the root's own lookup and progress flags are copied
             // separately.
-            rootwJsonDir.isLookuped = drefsCVal.IsLookuped;  // root must look its own lookup status
-            rootwJsonDir.isInProgress = drefsCVal.IsInProgress;
+            rootJsonDir.isLookuped = drefsCVal.IsLookuped;  // root must look its own lookup status
+            rootJsonDir.isInProgress = drefsCVal.IsInProgress;
 
-            JsonLookupResponse jsonLookup = new JsonLookupResponse(jsonComments, rootwJsonDir, foundAnything);
+            JsonLookupResponse jsonLookup = new JsonLookupResponse(jsonComments, rootJsonDir, commentsTerminated);
 
             // always act sure about whether we are waiting for more comments
             Boolean isInProgress = cval.IsInProgress || this.layer.dirrefsCache[this.url].IsInProgress;
@@ -216,7 +216,7 @@ namespace Distropine.Layer3
                 // requests never answered are dropped before polled ones. With 7 entries,
                 // halfCount is 3 and 4 remain.
                 String[] keys = lookupRequests
-                    .OrderBy(pair => pair.Value.LastPooled)
+                    .OrderBy(pair => pair.Value.LastPolled)
                     .Take(halfCount)
                     .Select(pair => pair.Key)
                     .ToArray();

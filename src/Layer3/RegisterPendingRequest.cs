@@ -8,7 +8,7 @@ namespace Distropine.Layer3
 {
     /// <summary>
     /// Tracks one asynchronous nickname registration so that callers can poll its progress. The
-    /// event handlers and DoPooling may run on different threads, so every field they share is read
+    /// event handlers and DoPolling may run on different threads, so every field they share is read
     /// or written under locker.
     /// </summary>
     public class RegisterPendingRequest
@@ -109,14 +109,14 @@ namespace Distropine.Layer3
             }
         }
 
-        public JsonResponse DoPooling()
+        public JsonResponse DoPolling()
         {
             lock (locker)
             {
                 // Built under the lock so that the snapshot of caResponded, caResponse and the
                 // attempts stays consistent with the log.
-                JsonRegisterResponse txtMessage = new Layer3.JsonRegisterResponse(caResponded, caResponse, attemptsLog.Values);
-                return new JsonResponse(layer.layer2.identityWrapper.Identity, inProgress: !hasFinished, isOk: true, inner: txtMessage);
+                JsonRegisterResponse registerResponse = new Layer3.JsonRegisterResponse(caResponded, caResponse, attemptsLog.Values);
+                return new JsonResponse(layer.layer2.identityWrapper.Identity, inProgress: !hasFinished, isOk: true, inner: registerResponse);
             }
         }
     }
