@@ -73,7 +73,7 @@ namespace Distropine
             byte[] contentBytes = CommonCrypto.HashSerialized(this.inner);
             this.caSign = hashSigner(contentBytes);
             // With no CA validator set, this check needs the signer to be the subject's own key.
-            var vald = TestIntegity();
+            var vald = TestIntegrity();
             // The result in vald is not checked here.
             if (!val.IsValid) throw new ArgumentException(val.Msg);
         }
@@ -94,12 +94,12 @@ namespace Distropine
         {
             var val1 = TestValidData();
             if (!val1.IsValid) return val1;
-            var val2 = TestIntegity();
+            var val2 = TestIntegrity();
             if (!val2.IsValid) return val2;
             return Validity.Okey;
         }
 
-        public Validity TestIntegity()
+        public Validity TestIntegrity()
         {
             if (this.caSign == null) return Validity.Error("Signature of cert. authority is not present in certificate.");
             var caSignValidator = CommonCrypto.CaSignValidator;
@@ -136,10 +136,10 @@ namespace Distropine
         {
             // Remaining lifetime as a share of the full range, e.g. 10 of 30 days left gives 0.33,
             // which counts as expiring.
-            var views = inner.validTo - DateTime.UtcNow;
+            var remaining = inner.validTo - DateTime.UtcNow;
             // Expired or empty-range certificates throw instead of returning true.
-            if (views.TotalSeconds <= 0 || inner.validFrom >= inner.validTo) throw new InvalidOperationException("This certificate is not valid.");
-            double d = views.TotalSeconds / (inner.validTo - inner.validFrom).TotalSeconds;
+            if (remaining.TotalSeconds <= 0 || inner.validFrom >= inner.validTo) throw new InvalidOperationException("This certificate is not valid.");
+            double d = remaining.TotalSeconds / (inner.validTo - inner.validFrom).TotalSeconds;
             return d <= 0.33;
         }
 

@@ -232,22 +232,22 @@ public static class CommonCrypto {
 	/// Slouží jako ochrana proti sybilím útokům.
 	/// </summary>
 	/// <returns>X - puzzle.</returns>
-	public static DhtAddress FindPuzzle(DhtAddress DhtAddress) {
+	public static DhtAddress FindPuzzle(DhtAddress nodeId) {
 		var ret = DhtAddress.zero;
 
 		bool found = false;
 		while (!found) {
 			ret = DhtAddress.GetRandom();
-			found = CheckPuzzle(DhtAddress, ret);
+			found = CheckPuzzle(nodeId, ret);
 		}
 
 		return ret;
 	}
 
 
-	public static bool CheckPuzzle(DhtAddress DhtAddress, DhtAddress X) {
+	public static bool CheckPuzzle(DhtAddress nodeId, DhtAddress X) {
 		DhtAddress validationMaskForPuzzle = !DhtAddress.NullsOnes(155);
-		DhtAddress xored = DhtAddress ^ X;
+		DhtAddress xored = nodeId ^ X;
 
 		var hashed = hasher.ComputeHash(xored.ToBytes());
 		DhtAddress contHashed = DhtAddress.Create(hashed);

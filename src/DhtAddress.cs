@@ -80,13 +80,13 @@ namespace Distropine
 		/// <summary>
 		/// Parses a hexadecimal prefix into A2, shifted left by 16 bits. A0 and A1 are zero.
 		/// </summary>
-		public static DhtAddress Parse(string DhtAddressPrefix)
+		public static DhtAddress Parse(string prefix)
 		{
-			if (DhtAddressPrefix == null)
+			if (prefix == null)
 				throw new ArgumentNullException();
 
 			// Example: "1A2B" gives A2 = 0x1A2B0000, so ToString shows "1A2B" again.
-			long parsedLong = Convert.ToInt64(DhtAddressPrefix, 16);
+			long parsedLong = Convert.ToInt64(prefix, 16);
 			long A2 = parsedLong << 16;
 			return new DhtAddress(0L, 0L, A2);
 		}

@@ -32,7 +32,7 @@ namespace Distropine
             MyAction.RunAsync(ShellLoop);
         }
 
-        private KeyValuePair<Action<string[]>, string> _(Action<string[]> act, string desc)
+        private KeyValuePair<Action<string[]>, string> Entry(Action<string[]> act, string desc)
         {
             return new KeyValuePair<Action<string[]>, string>(act, desc);
         }
@@ -42,99 +42,99 @@ namespace Distropine
             cmds = new Dictionary<string, KeyValuePair<Action<string[]>, string>>()
             {
                 {
-                    "i", _(InstanceCmd, "Prints or changes current instance number.")
+                    "i", Entry(InstanceCmd, "Prints or changes current instance number.")
                 }
                 ,
                 {
-                    "new", _(NewInstanceCmd, "Creates a new instance (and starts a bootstrap on it).")
+                    "new", Entry(NewInstanceCmd, "Creates a new instance (and starts a bootstrap on it).")
                 }
                 ,
                 {
-                    "all", _(All, "Applies the same cmd from argument against all instances.")
+                    "all", Entry(All, "Applies the same cmd from argument against all instances.")
                 }
                 ,
                 {
-                    "info", _(InfoCmd, "Prints info about actual instance.")
+                    "info", Entry(InfoCmd, "Prints info about actual instance.")
                 }
                 ,
                 //L0
                 {
-                    "l0/upnp", _(Upnp, "Returns report of UPnP system of this program instance.")
+                    "l0/upnp", Entry(Upnp, "Returns report of UPnP system of this program instance.")
                 }
                 ,
                 //L1
                 {
-                    "l1/alpha", _(AlphaCmd, "Prints or changes current alpha parameter of DHT Kademlia.")
+                    "l1/alpha", Entry(AlphaCmd, "Prints or changes current alpha parameter of DHT Kademlia.")
                 }
                 ,{
-                    "l1/b", _(BucketsCmd, "K-buckets listing of actual instance.")
+                    "l1/b", Entry(BucketsCmd, "K-buckets listing of actual instance.")
                 }
                 ,{
-                    "l1/closest", _(GetClosestPeers, "For given key returns K closest peers in the overlay.")
+                    "l1/closest", Entry(GetClosestPeers, "For given key returns K closest peers in the overlay.")
                 }
                 ,{
-                    "l1/nodelkp", _(NodeLookup, "For given key starts node loopkup alg. from actual instance.")
+                    "l1/nodelkp", Entry(NodeLookup, "For given key starts node loopkup alg. from actual instance.")
                 }
                 ,{
-                    "l1/rep", _(RepublCmd, "Prints or changes current replication interval of LHT.")
+                    "l1/rep", Entry(RepublCmd, "Prints or changes current replication interval of LHT.")
                 }
                 ,{
-                    "l1/replq", _(ShowReplQueue, "Shows current state of replication queue of actual instance.")
+                    "l1/replq", Entry(ShowReplQueue, "Shows current state of replication queue of actual instance.")
                 }
                 ,{
-                    "l1/sessions", _(SessionsCmd, "Listing of all active sessions of actual instance.")
+                    "l1/sessions", Entry(SessionsCmd, "Listing of all active sessions of actual instance.")
                 }
                 ,
                 //L2
                 {
-                    "l2/certexp", _(ChangeCertExpir, "Shows/changes expiratory time (days) of newly issued certs.")
+                    "l2/certexp", Entry(ChangeCertExpir, "Shows/changes expiratory time (days) of newly issued certs.")
                 }
                 ,{
-                    "l2/cmtexp", _(ChangeCommentExpir, "Shows/changes comment durability (days) assigned to newly issued certs.")
+                    "l2/cmtexp", Entry(ChangeCommentExpir, "Shows/changes comment durability (days) assigned to newly issued certs.")
                 }
                 ,{
-                    "l2/droplht", _(DropLhtCmd, "Removes a content of actual/list of/all instances.")
+                    "l2/droplht", Entry(DropLhtCmd, "Removes a content of actual/list of/all instances.")
                 }
                 ,{
-                    "l2/lcmt", _(LookupComments, "Lookups a comments in DHT.")
+                    "l2/lcmt", Entry(LookupComments, "Lookups a comments in DHT.")
                 }
                 ,{
-                    "l2/lht", _(LhtCmd, "LHT listing of actual instance.")
+                    "l2/lht", Entry(LhtCmd, "LHT listing of actual instance.")
                 }
                 ,{
-                    "l2/lin", _(LoginCmd, "Login a user based on their name/pwd.")
+                    "l2/lin", Entry(LoginCmd, "Login a user based on their name/pwd.")
                 }
                 ,{
-                    "l2/lout", _(LogoutCmd, "Logout a momentary logged user.")
+                    "l2/lout", Entry(LogoutCmd, "Logout a momentary logged user.")
                 }
                 ,{
-                    "l2/motdexp", _(ChangeMotdExpir, "Shows/changes durability (in minutes) of CA MOTD dataitems.")
+                    "l2/motdexp", Entry(ChangeMotdExpir, "Shows/changes durability (in minutes) of CA MOTD dataitems.")
                 }
                 ,{
-                    "l2/reg", _(RegisterCmd, "Registers a new user against CA instances from cfg.")
+                    "l2/reg", Entry(RegisterCmd, "Registers a new user against CA instances from cfg.")
                 }
                 ,{
-                    "l2/scmt", _(StoreComment, "Stores to DHT a comment on account of momentary signed-in user.")
+                    "l2/scmt", Entry(StoreComment, "Stores to DHT a comment on account of momentary signed-in user.")
                 }
                 , //misc
                 {
                     "loglevel",
-                    _(LogLevelCmd, "Sets min & max log levels of logged messages.")
+                    Entry(LogLevelCmd, "Sets min & max log levels of logged messages.")
                 }
                 ,
                 { 
                     "logthis",
-                    _(LogThis, "Only log messages from actual instance will be logged.")
+                    Entry(LogThis, "Only log messages from actual instance will be logged.")
                 }
                 ,
                 {
                     "logall",
-                    _(LogAll, "Cancels LogThis effect. Log messages from all instances will be logged.")
+                    Entry(LogAll, "Cancels LogThis effect. Log messages from all instances will be logged.")
                 }
                 ,
                 {
                     "?",
-                    _(HelpCmd, "Help.")
+                    Entry(HelpCmd, "Help.")
                 }
             };
         }

@@ -43,11 +43,11 @@ namespace Distropine
 				state = StateType.routerWaiting;
 				pm.Start();
 				// If no router answers within the search timeout, this fallback moves the state to
-				// routerFailed and wakes any waiting DoPortMaping.
+				// routerFailed and wakes any waiting DoPortMapping.
 				MyAction.RunAsync(() =>
 				{
 					System.Threading.Thread.Sleep(Consts.UpnpRouterSearchTimeout);
-					WhenTimerOnSerchForRouterElapsed();
+					WhenTimerOnSearchForRouterElapsed();
 				});
 			}
 		}
@@ -56,7 +56,7 @@ namespace Distropine
 		/// for localPort on this host is reused first. Throws if no router was found or no answer
 		/// comes in time.
 		/// </summary>
-		public static int DoPortMaping(int localPort, int desiredPort)
+		public static int DoPortMapping(int localPort, int desiredPort)
 		{
 			lock (locker)
 			{
@@ -88,7 +88,7 @@ namespace Distropine
 				}
 				catch (Exception e)
 				{
-					log.WarningException("DoPortMaping: Error when trying to find mapping in existing mapping table. Going to request new mapping from UPnP device.", e);
+					log.WarningException("DoPortMapping: Error when trying to find mapping in existing mapping table. Going to request new mapping from UPnP device.", e);
 				}
 
 				PortMapping desiredMapping = new PortMapping((ushort)localPort, (ushort)desiredPort, PortMappingTransportProtocol.TCP);
@@ -111,13 +111,13 @@ namespace Distropine
 		/// Any state other than routerWaiting is left alone. The pulse is sent in every case so a
 		/// waiter always rechecks.
 		/// </summary>
-		private static void WhenTimerOnSerchForRouterElapsed()
+		private static void WhenTimerOnSearchForRouterElapsed()
 		{
 			lock (locker)
 			{
 				if (state == StateType.routerWaiting)
 				{
-					log.Warning("WhenTimerOnSerchForRouterElapsed: Timeout on router search elapsed. Setting state to 'routerFailed'.");
+					log.Warning("WhenTimerOnSearchForRouterElapsed: Timeout on router search elapsed. Setting state to 'routerFailed'.");
 					state = StateType.routerFailed;
 				}
 
@@ -132,23 +132,23 @@ namespace Distropine
 		{
 			lock (locker)
 			{
-				bool successed = (pm.ExternalIPAddress != null && pm.IsRunning && pm.MappingProtocolName.ToLower() == "upnp");
+				bool succeeded = (pm.ExternalIPAddress != null && pm.IsRunning && pm.MappingProtocolName.ToLower() == "upnp");
 				if (state != StateType.routerWaiting)
 				{
-					if (successed)
+					if (succeeded)
 						log.Warning("Search for UPnP router finished successfully but state is '{0}' (state 'routerWaiting' expected). Ignoring.", state);
 					return;
 				}
 
 				string text = string.Format(
 					"Search for UPnP router finished {0}. ExternalIP=[{1}], MappingProtocol=[{2}], LocalIP=[{3}], RouterIP=[{4}].",
-					successed ? "successfully" : "unsuccessfully",
+					succeeded ? "successfully" : "unsuccessfully",
 					pm.ExternalIPAddress,
 					pm.MappingProtocolName,
 					pm.LocalIPAddress,
 					pm.RouterIPAddress);
 
-				if (successed)
+				if (succeeded)
 				{
 					log.Info(text);
 					state = StateType.ready;
@@ -172,20 +172,20 @@ namespace Distropine
 				if (mappingTable == null)
 				{
 					System.Threading.Thread.Sleep(1000);
-					System.Threading.AutoResetEvent reset = new System.Threading.AutoResetEvent(false);
-					PortMapper.PMDidReceiveUPNPMappingTable start = (PortMapper sender, List<ExistingUPnPPortMapping> mappings) => { mappingTable = mappings; reset.Set(); };
+					System.Threading.AutoResetEvent tableReceived = new System.Threading.AutoResetEvent(false);
+					PortMapper.PMDidReceiveUPNPMappingTable onMappingTable = (PortMapper sender, List<ExistingUPnPPortMapping> mappings) => { mappingTable = mappings; tableReceived.Set(); };
 
 					try
 					{
-						pm.DidReceiveUPNPMappingTable += start;
+						pm.DidReceiveUPNPMappingTable += onMappingTable;
 						pm.RequestUPnPMappingTable();
-						reset.WaitOne(Consts.UpnpRouterRespTimeout);
+						tableReceived.WaitOne(Consts.UpnpRouterRespTimeout);
 					}
 					finally
 					{
 						// The handler is removed even on failure, so a late reply cannot assign
 						// mappingTable outside the lock.
-						pm.DidReceiveUPNPMappingTable -= start;
+						pm.DidReceiveUPNPMappingTable -= onMappingTable;
 					}
 				}
 
@@ -203,7 +203,7 @@ namespace Distropine
 		}
 		/// <summary>
 		/// Only granted mappings, those with ExternalPort &gt; 0, are kept for removal at Dispose
-		/// and wake the waiting DoPortMaping.
+		/// and wake the waiting DoPortMapping.
 		/// </summary>
 		private static void WhenChangedMappingStatus(PortMapper sender, PortMapping mapping)
 		{

@@ -82,7 +82,7 @@ namespace Distropine.Layer0
                     // Maps the same external and internal port. If the call throws,
                     // virtualListeningPort keeps the real port set in the constructor and the mode
                     // stays nat_noupnp.
-                    virtualListeningPort = UPnP.DoPortMaping(myContact.IpEnd.Port, myContact.IpEnd.Port);
+                    virtualListeningPort = UPnP.DoPortMapping(myContact.IpEnd.Port, myContact.IpEnd.Port);
                     log.Info("UPnP port mapping successfull. New address mode is nat_upnp.");
                     addressMode = AddressModeType.nat_upnp;
                     localIp = UPnP.LocalIp;

@@ -61,9 +61,9 @@ namespace Distropine.Layer1
                 log.Info("{0}/FIND_NODE({1}): Request received, getting contact list.", sessionId, receivedPacket.NodeId);
                 // The second argument is passed as 0 here; what that means is decided inside
                 // GetNearIds.
-                Contact[] cantacts = buckets.GetNearIds(receivedPacket.NodeId, 0).ToArray();
-                log.Info("{0}/FIND_NODE({1}): Contact list generated, responding. Contacts: {2}", sessionId, receivedPacket.NodeId, cantacts.ToListString());
-                FindNodeRespPacket sendNow = new FindNodeRespPacket(cantacts);
+                Contact[] contacts = buckets.GetNearIds(receivedPacket.NodeId, 0).ToArray();
+                log.Info("{0}/FIND_NODE({1}): Contact list generated, responding. Contacts: {2}", sessionId, receivedPacket.NodeId, contacts.ToListString());
+                FindNodeRespPacket sendNow = new FindNodeRespPacket(contacts);
                 layer0.Send(sessionId, sendNow);
             }
             finally
@@ -260,7 +260,7 @@ namespace Distropine.Layer1
             log.Info("Bootstrap: Lookup done. Returned contacts: {0}.", sender.ReturnedContacts.ToListString());
             log.Info("Starting snap-shooting phase...");
             // Bucket 159 is the first one filled; the walk then moves downward.
-            Bootstrap_(159); //bucket id, here hardcoded, but it would be K-collisions-dependent - using var.
+            BootstrapPhase3(159); //bucket id, here hardcoded, but it would be K-collisions-dependent - using var.
         }
 
         ///<summary>
@@ -268,7 +268,7 @@ namespace Distropine.Layer1
         /// and continuing with the next lower bucket when the lookup has finished.
         /// Stops when the bucket and the one above it are both empty.
         ///</summary>
-        private void Bootstrap_(int bucketNr)
+        private void BootstrapPhase3(int bucketNr)
         {
             log.Info("Bootstraping bucket {0}", bucketNr);
             // The indexer result is compared with 0, so it serves as the bucket's item count.
@@ -291,7 +291,7 @@ namespace Distropine.Layer1
             var lookuper = new LookupNodeContext(lookupAddress, this);
             // Each lookup starts the next lower bucket only once it has finished, so the lookups
             // run one after another.
-            lookuper.OnFinished += senderContext => Bootstrap_(bucketNr - 1);
+            lookuper.OnFinished += senderContext => BootstrapPhase3(bucketNr - 1);
             lookuper.Start();
         }
 

@@ -29,7 +29,7 @@ namespace Distropine.Layer1
 		}
 
 		protected readonly DhtAddress findId;
-		protected readonly DhtAddress.Comparer comparision;
+		protected readonly DhtAddress.Comparer comparer;
 		protected readonly Layer layer1;
 		protected readonly MyLogger log;
 		protected List<ShortListItem> shortlist;
@@ -60,7 +60,7 @@ namespace Distropine.Layer1
 			this.findId=findId;
 			this.layer1=layer1;
 			this.log=new MyLogger(1.5M, layer1.myContact, string.Format("{0}({1})", GetType().Name, findId));
-			comparision=new DhtAddress.Comparer(findId);
+			comparer=new DhtAddress.Comparer(findId);
 			isLastIteration=false;
 			iterationNr=-1;
 			returnedIds=new List<Contact>(Consts.k*Consts.alpha);
@@ -68,7 +68,7 @@ namespace Distropine.Layer1
 			// The starting shortlist comes from the local buckets, sorted nearest-first to findId,
 			// because Merge and the convergence test both rely on that order.
 			this.shortlist=layer1.buckets.ForLookup(Consts.alpha, findId)
-				.OrderBy(c => c.NodeId, comparision)
+				.OrderBy(c => c.NodeId, comparer)
 				.Select(a=>new ShortListItem(a)).ToList();
 		}
 
@@ -141,7 +141,7 @@ namespace Distropine.Layer1
 			// Incrementing iterationNr first means late answers to this round are discarded.
 			iterationNr++;
 			// Merge expects returnedIds sorted by distance, the same order as the shortlist.
-			returnedIds.Sort((c1, c2) => comparision.Compare(c1.NodeId, c2.NodeId));
+			returnedIds.Sort((c1, c2) => comparer.Compare(c1.NodeId, c2.NodeId));
 			// Holds the nearest item from before the merge; if it is still first afterwards, no
 			// closer node turned up and the next round is the last.
 			ShortListItem firstSave = shortlist[0];

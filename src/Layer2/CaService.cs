@@ -44,10 +44,10 @@ namespace Distropine.Layer2
                 throw new Exception(string.Format("Certificate is not properly formed. Reason: [{0}].", data_ok.Msg));
             }
 
-            var selfsigned_ok = certreq.TestIntegity();
+            var caSigned_ok = certreq.TestIntegrity();
             // A certificate that already carries a valid signature is treated as a renewal
             // request. Otherwise it must be self-signed to start a new registration.
-            if (selfsigned_ok.IsValid)
+            if (caSigned_ok.IsValid)
             {
                 return RefreshCertificate(identity, certreq);
             }

@@ -70,7 +70,7 @@ namespace Distropine.Layer2
 
                 // One node ID per MOTD, so a CA with several MOTDs is resolved more than once and
                 // can appear repeatedly in foundContacts.
-                var creatorsNodeIds = senderContext.ReturnedItems.Select(signn => signn.Content.CreatorPeer).ToArray();
+                var creatorsNodeIds = senderContext.ReturnedItems.Select(motd => motd.Content.CreatorPeer).ToArray();
                 if (creatorsNodeIds.Length > 0)
                 {
                     var waithands = new List<EventWaitHandle>();

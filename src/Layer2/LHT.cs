@@ -189,7 +189,7 @@ namespace Distropine.Layer2
 
                 // True when some unexpired envelope was refreshed by a store within the last
                 // interval. In that case the range check after the store is skipped.
-                var anyLhtenvToReplicateOrExpired = (from lhtenv in lhtenvsNotExpired
+                var anyRecentlyRefreshed = (from lhtenv in lhtenvsNotExpired
                                                      where (now - lhtenv.LastStoreRefresh).TotalSeconds <= Consts.ReplicationInterval
                                                      select lhtenv).Any();
 
@@ -215,7 +215,7 @@ namespace Distropine.Layer2
                         // refreshed recently and at least one item to send was created by another
                         // peer. The check may then drop foreign items if this node is out of
                         // range.
-                        if (!anyLhtenvToReplicateOrExpired && !lhtenvsToReplicate.All(de => de.ContentDi.Content.CreatorPeer == myDhtAddress))
+                        if (!anyRecentlyRefreshed && !lhtenvsToReplicate.All(de => de.ContentDi.Content.CreatorPeer == myDhtAddress))
                             isc.OnFinished += cts => this.DeleteIfNotInRange(cts, key);
                         isc.Start();
                     }
@@ -348,10 +348,10 @@ namespace Distropine.Layer2
 
                 //there is no such older data item - or it is obsolete
                 log.Info("Add: Adding data envelope: [{0}].", signenv);
-                var dielnew = new LhtEnvelope<T>(signenv);
+                var newEnvelope = new LhtEnvelope<T>(signenv);
                 // The new version is stored before the old one is deleted, so the item is never
                 // absent under the write lock.
-                DatabaseAccess.Store(this.db, dielnew);
+                DatabaseAccess.Store(this.db, newEnvelope);
 
                 if (oldversion != null)
                 {
@@ -437,7 +437,7 @@ namespace Distropine.Layer2
             // search; the item's full key decides.
             var shortkey = key[0];
 
-            var objS0 = from lhtenv in this.db.Query<LhtEnvelope<T>>()
+            var selected = from lhtenv in this.db.Query<LhtEnvelope<T>>()
                         where lhtenv.Key == shortkey
                         where lhtenv.Content.Content.Key == key
                         where lhtenv.ValidTo > now
@@ -445,11 +445,11 @@ namespace Distropine.Layer2
 
             // An inner key of 0 means no filtering on it.
             if (innerKey != 0)
-                objS0 = from lhtenv in objS0
+                selected = from lhtenv in selected
                         where lhtenv.InnerKey == innerKey
                         select lhtenv;
 
-            return objS0;
+            return selected;
         }
 
         /// <summary>
@@ -460,19 +460,19 @@ namespace Distropine.Layer2
         {
             var shortkey = key[0];
 
-            var objS0 = from lhtenv in this.db.Query<LhtEnvelope>()
+            var selected = from lhtenv in this.db.Query<LhtEnvelope>()
                         where lhtenv.Key == shortkey
                         where lhtenv.ContentDi.Content.Key == key
                         select lhtenv;
 
             DateTime now = DateTime.UtcNow;
             if (!alsoExpired)
-                objS0 = from lhtenv in objS0
+                selected = from lhtenv in selected
                         where lhtenv.ValidTo > now
                         select lhtenv;
 
 
-            return objS0;
+            return selected;
         }
 
         public enum SelectSortOption
@@ -492,34 +492,34 @@ namespace Distropine.Layer2
             this.dblock.EnterReadLock();
             try
             {
-                var objS0 = this.SelectByKey<T>(key, innerKey);
+                var selected = this.SelectByKey<T>(key, innerKey);
 
-                IEnumerable<LhtEnvelope<T>> objS1 = null;
+                IEnumerable<LhtEnvelope<T>> ordered = null;
                 switch (selectSortOption)
                 {
                     case SelectSortOption.unsorted:
-                        objS1 = objS0;
+                        ordered = selected;
                         break;
                     case SelectSortOption.sorted:
                         // "sorted" gives the newest PublishDate first and "revsorted" the oldest
                         // first.
-                        objS1 = objS0.OrderByDescending(lhtenv => lhtenv.PublishDate);
+                        ordered = selected.OrderByDescending(lhtenv => lhtenv.PublishDate);
                         break;
                     case SelectSortOption.revsorted:
-                        objS1 = objS0.OrderBy(lhtenv => lhtenv.PublishDate);
+                        ordered = selected.OrderBy(lhtenv => lhtenv.PublishDate);
                         break;
                     default:
                         break;
                 }
 
-                var objS2 = from lhtenv in objS1
+                var envelopes = from lhtenv in ordered
                             select lhtenv.Content;
 
-                var objS3 = from signenv in objS2
+                var matching = from signenv in envelopes
                             where signenv.Content.Key == key
                             select signenv;
 
-                return objS3.FirstOrDefault();
+                return matching.FirstOrDefault();
             }
             finally { this.dblock.ExitReadLock(); }
         }

@@ -33,8 +33,8 @@ namespace Distropine.Layer2
             {
                 // Copying the delegate first keeps a concurrent unsubscribe from nulling it
                 // between the check and the call.
-                var _tmp = this.OnDataItem;
-                if (_tmp != null) _tmp(di);
+                var handler = this.OnDataItem;
+                if (handler != null) handler(di);
             }
             catch (Exception exc_call)
             {
@@ -49,8 +49,8 @@ namespace Distropine.Layer2
             log.Info("Calling OnFinished.");
             try
             {
-                var _tmp = this.OnFinished;
-                if (_tmp != null) _tmp(this);
+                var handler = this.OnFinished;
+                if (handler != null) handler(this);
             }
             catch (Exception exc_call)
             {
@@ -121,7 +121,7 @@ namespace Distropine.Layer2
                 return false;
             }
 
-            bool _call_OnDataItem = false;
+            bool callOnDataItem = false;
             lock (returnedItems_)
             {
                 IDataItemEnvelope<T> value;
@@ -131,7 +131,7 @@ namespace Distropine.Layer2
                     {
                         log.Info("Response([{0}]): This dataItem is already present in returned-items collection in lower version. Replacing by newer one.", env);
                         returnedItems_[env.Content.InnerKey] = env;
-                        _call_OnDataItem = true;
+                        callOnDataItem = true;
                     }
                 // After a replacement the key is present, so this branch only adds inner keys not
                 // yet seen.
@@ -139,12 +139,12 @@ namespace Distropine.Layer2
                 {
                     log.Info("Response([{0}]): Adding dataitem to returned-items collection. Calling OnDataItem().", env);
                     returnedItems_.Add(env.Content.InnerKey, env);
-                    _call_OnDataItem = true;
+                    callOnDataItem = true;
                 }
             }
 
             // The event is raised outside the lock so handlers cannot block other responses.
-            if (_call_OnDataItem) CallDataItem(env.Content);
+            if (callOnDataItem) CallDataItem(env.Content);
 
             return true;
         }

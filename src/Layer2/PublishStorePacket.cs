@@ -74,10 +74,10 @@ namespace Distropine.Layer2
             var cmtKey = cmt.Key;
 
             var layer1 = layer.layer1;
-            var Buckets = layer1.buckets;
+            var buckets = layer1.buckets;
 
             // Only nodes within SRD of the comment key maintain the thread's index reference.
-            bool sendAlphaRef = Buckets.IsNodeInKeyDiameter(cmtKey, default(DhtAddress), Consts.SRD);
+            bool sendAlphaRef = buckets.IsNodeInKeyDiameter(cmtKey, default(DhtAddress), Consts.SRD);
             if (sendAlphaRef)
             {
                 // It's not a scalable solution to check whether there is a newer comment. However, for purposes of simulation and small
