@@ -13,7 +13,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J16_LookupAnswersTheCommentsAndTheDomainTree()
+        public void LookupAnswersTheCommentsAndTheDomainTree()
         {
             using (var run = ProgramRun.StartWithCa(6300))
             {
@@ -45,7 +45,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J17_StorePublishesACommentOnlyWhenLoggedIn()
+        public void StorePublishesACommentOnlyWhenLoggedIn()
         {
             using (var run = ProgramRun.StartWithCa(6310))
             {
@@ -64,7 +64,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J18_LoginIsPolledAndLogoutClearsTheIdentity()
+        public void LoginIsPolledAndLogoutClearsTheIdentity()
         {
             using (var run = ProgramRun.StartWithCa(6320))
             {
@@ -81,7 +81,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J19_RegistrationIsPolledWithTheCasContacted()
+        public void RegistrationIsPolledWithTheCasContacted()
         {
             using (var run = ProgramRun.StartWithCa(6330))
             {
@@ -108,7 +108,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J20_AClientsStateIsSavedAndRetrieved()
+        public void AClientsStateIsSavedAndRetrieved()
         {
             using (var run = ProgramRun.StartWithCa(6340))
             {

@@ -8,7 +8,7 @@ namespace Distropine.Tests
     public class ShellTests
     {
         [Fact]
-        public void J4_InstancesAreCreatedSwitchedAndShown()
+        public void InstancesAreCreatedSwitchedAndShown()
         {
             using (var run = ProgramRun.StartWithCa(6140))
             {
@@ -31,7 +31,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J5_TheDhtIsInspected()
+        public void TheDhtIsInspected()
         {
             using (var run = ProgramRun.StartWithCa(6150))
             {
@@ -52,7 +52,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J6_ParametersAreShownAndChanged()
+        public void ParametersAreShownAndChanged()
         {
             using (var run = ProgramRun.StartWithCa(6160))
             {
@@ -75,7 +75,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J7_ItemsArePushedToNewContactsAndReplicated()
+        public void ItemsArePushedToNewContactsAndReplicated()
         {
             using (var run = ProgramRun.StartWithCa(6170))
             {
@@ -100,7 +100,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J8_AUserRegistersWithTheCaFoundThroughItsMotd()
+        public void AUserRegistersWithTheCaFoundThroughItsMotd()
         {
             using (var run = ProgramRun.StartWithCa(6180))
             {
@@ -125,7 +125,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J9_UsersLogInAndOut()
+        public void UsersLogInAndOut()
         {
             using (var run = ProgramRun.StartWithCa(6190, "Secret"))
             {
@@ -139,7 +139,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J10_ACommentIsStoredAtTheClosestNodesWithItsDirectoryReferences()
+        public void ACommentIsStoredAtTheClosestNodesWithItsDirectoryReferences()
         {
             using (var run = ProgramRun.StartWithCa(6200))
             {
@@ -157,7 +157,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J11_CommentsAreLookedUpFromAnotherInstance()
+        public void CommentsAreLookedUpFromAnotherInstance()
         {
             using (var run = ProgramRun.StartWithCa(6210))
             {
@@ -178,7 +178,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J12_TheLocalTableIsListedAndDropped()
+        public void TheLocalTableIsListedAndDropped()
         {
             using (var run = ProgramRun.StartWithCa(6220))
             {
@@ -201,7 +201,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J13_LoggingIsFilteredByLayerAndInstance()
+        public void LoggingIsFilteredByLayerAndInstance()
         {
             using (var run = ProgramRun.StartWithCa(6230))
             {
@@ -226,7 +226,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J14_TheUpnpSystemIsReported()
+        public void TheUpnpSystemIsReported()
         {
             using (var run = ProgramRun.StartWithCa(6240))
             {
@@ -235,7 +235,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J15_HelpListsTheCommandsAndUnknownOnesAreReported()
+        public void HelpListsTheCommandsAndUnknownOnesAreReported()
         {
             using (var run = ProgramRun.StartWithCa(6250))
             {

@@ -12,7 +12,7 @@ namespace Distropine.Tests
     public class StartTests
     {
         [Fact]
-        public void J1_FirstStartMakesTheCaAndASecondStartKeepsNodeAndTable()
+        public void FirstStartMakesTheCaAndASecondStartKeepsNodeAndTable()
         {
             const int port = 6110;
             string folder = ProgramRun.NewFolder(port, withConfig: false);
@@ -41,7 +41,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J2_TheChromeExtensionIsRegisteredAtStart()
+        public void TheChromeExtensionIsRegisteredAtStart()
         {
             const int port = 6120;
             string folder = ProgramRun.NewFolder(port);
@@ -68,7 +68,7 @@ namespace Distropine.Tests
         }
 
         [Fact]
-        public void J3_ClosingTheWindowEndsTheProcess()
+        public void ClosingTheWindowEndsTheProcess()
         {
             using (var run = ProgramRun.StartWithCa(6130))
             {
