@@ -92,7 +92,7 @@ namespace Distropine
                 {
                     // The item's own checks run first, so an invalid item is reported before its
                     // signature.
-                    var val = ((DataItem)content).TestValidity();
+                    var val = content.TestValidity();
                     if (!val.IsValid) return val;
                 }
                 // The signature is checked against the key inside the item's own certificate, so

@@ -49,7 +49,7 @@ namespace Distropine {
                     default:
                         throw new Exception("Unknown UriHostNameType");
                 }
-                if (adr == null) throw new Exception(string.Format("DNS translation returned no IPv4 address."));
+                if (adr == null) throw new Exception("DNS translation returned no IPv4 address.");
                 return new IPEndPoint(adr, uri.Port <= 0 ? Consts.default_port : uri.Port);
             } catch (Exception ex) {
                 // Every failure, including a null result from DNS, is wrapped so the message names

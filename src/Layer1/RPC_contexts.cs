@@ -61,7 +61,7 @@ namespace Distropine.Layer1
 				log.Info("Response received. Calling WhenResponse - L2 action expected.");
 				// When yourAddress cannot be parsed, TryParse sets the output to null, so
 				// OnResponse can receive null.
-				var myAddress=new System.Net.IPAddress(0);
+				System.Net.IPAddress myAddress;
 				System.Net.IPAddress.TryParse(pong.yourAddress, out myAddress);
 				if(OnResponse!=null) OnResponse(myAddress);
 				return SessionAnswerReaction.Close;

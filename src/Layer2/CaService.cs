@@ -35,7 +35,7 @@ namespace Distropine.Layer2
 
             if (certreq.IsCA())
             {
-                throw new Exception(string.Format("Cannot register CA certificate."));
+                throw new Exception("Cannot register CA certificate.");
             }
 
             var data_ok = certreq.TestValidData();

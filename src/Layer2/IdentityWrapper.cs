@@ -75,7 +75,7 @@ namespace Distropine.Layer2
 
 		private void ChangeCert(MyIdentity oldIdentity, Certificate cert)
 		{
-			if (cert == null || cert == null)
+			if (cert == null)
 				throw new ArgumentNullException();
 
 			MyIdentity newIdentity;

@@ -190,7 +190,7 @@ namespace Distropine.Layer2
 
                 if (!v)
                 {
-                    throw new ArgumentException(string.Format("Invalid cert for registration. CA is not self signed."));
+                    throw new ArgumentException("Invalid cert for registration. CA is not self signed.");
                 }
             }
             else
