@@ -56,15 +56,15 @@ namespace Distropine
                 if (ContentDi == null) return Validity.MissingData(true);
                 var val = ContentDi.TestValidity();
                 if (!val.IsValid) return Validity.Error("Invalid LhtEnvelope object, inner dataitem envelope is not valid. Reason: [{0}].", val.Msg);
-                var diact = ContentDi.Content;
+                var item = ContentDi.Content;
                 // Any drift between the copied fields and the inner item makes the envelope
                 // invalid, even if the inner item itself is valid.
                 if (
-                    Key       != diact.Key[0] || 
-                    InnerKey  != diact.InnerKey    ||
-                    Version   != diact.Version     ||
-                    ValidTo   != diact.ValidTo     ||  
-                    PublishDate != diact.PublishDate)
+                    Key       != item.Key[0] || 
+                    InnerKey  != item.InnerKey    ||
+                    Version   != item.Version     ||
+                    ValidTo   != item.ValidTo     ||  
+                    PublishDate != item.PublishDate)
                 {
                     return Validity.Error("Some of LhtEnvelope fields is not consistent with inner dataitem envelope object.");
                 }

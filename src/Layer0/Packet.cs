@@ -136,8 +136,8 @@ namespace Distropine.Layer0
                 // the case for any packet with seqNo other than -1 on an unknown session.
                 if (rsa_pk == null)
                     return Validity.Error("There is no PK against which to verify the signature (nor in packet neither in suppied parameter).");
-                var sok = CommonCrypto.VerifyDataSign(inner, signature, rsa_pk);
-                if (!sok)
+                var signatureOk = CommonCrypto.VerifyDataSign(inner, signature, rsa_pk);
+                if (!signatureOk)
                     return Validity.Error("Invalid OuterPacket signature.");
 
                 return Validity.Okey;

@@ -167,10 +167,10 @@ namespace Distropine.Layer1
 
             //1. Search for it and remove, because the cache has to be distinct
             //(so in the new situation the newy added contact stands in front of any other it "same old" in the cache)
-            var ofAny = replacementCache.Where(x => x.NodeId == c.NodeId).ToArray(); //saved to mutable sequence to prevent from double enumeration of enumerable LinkedList
+            var sameIdContacts = replacementCache.Where(x => x.NodeId == c.NodeId).ToArray(); //saved to mutable sequence to prevent from double enumeration of enumerable LinkedList
             // Any old copy of this id is removed first, so each NodeId appears in the cache at
             // most once.
-            foreach (var e in ofAny)
+            foreach (var e in sameIdContacts)
                 replacementCache.Remove(e);
             //2. Add it
             replacementCache.AddFirst(c);

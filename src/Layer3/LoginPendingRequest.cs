@@ -43,14 +43,14 @@ namespace Distropine.Layer3
             if (!DataItem.IsValidNickname(name))
                 throw new UserErrorException("Invalid nickname.");
 
-            var lvp = new LoginPendingRequest(layer);
+            var pendingRequest = new LoginPendingRequest(layer);
             var lc = new Layer2.LoginContext(layer.layer2, name, pwd);
             // The handler is attached before Start so a login that finishes immediately still
             // marks this request finished.
-            lc.OnFinished += lvp.WhenAsyncFinished;
+            lc.OnFinished += pendingRequest.WhenAsyncFinished;
             lc.Start();
 
-            return lvp;
+            return pendingRequest;
         }
 
         private LoginPendingRequest(Layer layer)
